@@ -123,7 +123,7 @@ public static partial class Structures
                     Buildings.Lookout(kit);
                     break;
                 case "вышка":
-                    kit.Place(new V2(3.0, 2.0), Rf(rng) * TAU);
+                    kit.Place(new V2(3.0, 2.0), rng.Rf() * TAU);
                     Buildings.Tower(kit, 10.0);
                     break;
             }
@@ -259,7 +259,7 @@ public static partial class Structures
             Kit kit = NewKit(data, V(spring.x, data.HeightAt(spring.x, spring.z), spring.z));
             kit.Base = new Xf(Basis.Yaw(Math.Atan2(dir.x, dir.y)), Vec3.ZERO);
             var rng = new GodotRng(runSeed * 41L + (long)(spring.x * 3.0));
-            Col Tone() => rock.Lightened(Rr(rng, -0.08, 0.1));
+            Col Tone() => rock.Lightened(rng.Rr(-0.08, 0.1));
 
             kit.Ball(2.8, Tone(), V(0.0, 1.2, -1.1), V(1.4, 1.1, 1.0));
             kit.Ball(2.0, Tone(), V(-2.9, 0.8, 0.6), V(1.0, 1.1, 1.2));

@@ -17,6 +17,7 @@ namespace DeadGodLocations.Gen
             int Hex(int at) { return int.Parse(s.Substring(at, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture); }
             if (s.StartsWith("#"))
                 s = s.Substring(1);
+            if ((s.Length != 6 && s.Length != 8) || !int.TryParse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out _)) return new Col(0f, 0f, 0f);
             float r = Hex(0) / 255f, g = Hex(2) / 255f, b = Hex(4) / 255f;
             float a = s.Length >= 8 ? Hex(6) / 255f : 1f;
             return new Col(r, g, b, a);

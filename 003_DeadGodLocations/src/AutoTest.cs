@@ -19,6 +19,10 @@ namespace DeadGodLocations;
 /// BepInEx/config/DeadGodLocations.autotest.txt, прогоняет скрипт,
 /// пропускает вступительный ролик и сохранение профиля, пишет
 /// состояние игры в лог.
+/// The script is the flag file's text, one command a line; blank lines and # comments are skipped:
+/// wait menu|pregame|run|stage [scene]|SECONDS, cmd CONSOLE COMMAND, state, kill, god,
+/// camera EX EY EZ TX TY TZ (no numbers: free it), shot NAME, walk|fly NAME|foe|hole,
+/// dump scene|shaders [MATERIAL KEYS]|keys [FILTER]. Files go to ShotsDir.
 /// </summary>
 public partial class AutoTest : MonoBehaviour
 {

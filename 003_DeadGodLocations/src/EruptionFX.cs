@@ -1,6 +1,6 @@
 using UnityEngine;
 using RoR2;
-using WorldTraits;
+using static DeadGodLocations.WorldTraits;
 using static DeadGodLocations.Heaven;
 
 namespace DeadGodLocations {

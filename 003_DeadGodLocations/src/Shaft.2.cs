@@ -141,7 +141,7 @@ namespace DeadGodLocations
                     var p1 = new Vector3(Mathf.Cos(a1), 0, Mathf.Sin(a1));
                     var b0 = c_ + p0 * s + Vector3.down * 0.15f;
                     var b1 = c_ + p1 * s + Vector3.down * 0.15f;
-                    var e0 = c_ + p0 * (s * 0.55f) + Vector3.up * h, e1 = c_ + p1 * (s * 0.55f) + Vector3.up * h;
+                    var e0 = c_ + p0 * (s * 0.55f) + Vector3.up * h; var e1 = c_ + p1 * (s * 0.55f) + Vector3.up * h;
                     var col = Palette.Glowing(Moss * (0.6f + 0.06f * (k % 3) + 0.1f * (float)rng.NextDouble()));
                     Tri(elbow, v, c, b0, b1, e1, col); Tri(elbow, v, c, b0, e1, e0, col);
                     Tri(elbow, v, c, e0, e1, tip, Palette.Glowing(Moss * StepA));
@@ -321,7 +321,7 @@ namespace DeadGodLocations
                 var b = loop[(k + 1) % loop.Count];
                 // The sides are 3.5 deep, and each edge also fans down to the low point under the
                 // ledge.
-                var a1 = a + Vector3.down * 3.5f, b1 = b + Vector3.down * 3.5f;
+                var a1 = a + Vector3.down * 3.5f; var b1 = b + Vector3.down * 3.5f;
                 Tri(slab, v, c, a, a1, b, Under * 0.95f);
                 Tri(slab, v, c, b, a1, b1, Under * 0.88f);
                 Tri(slab, v, c, low, b1, a1, Under * (0.7f + 0.15f * (k % 2)));
@@ -336,8 +336,8 @@ namespace DeadGodLocations
             {
                 float a0r = l.a + 0.05f - l.span * 0.3f + l.span * 0.6f * i / 8, a1r = l.a + 0.05f - l.span * 0.3f + l.span * 0.6f * (i + 1) / 8;
                 float i0 = 0.3f + 0.4f * Mathf.Sin(i / 8f * Mathf.PI), i1 = 0.3f + 0.4f * Mathf.Sin((i + 1) / 8f * Mathf.PI);
-                var p = P(a0r, R - l.depth * i0, l.y - 7), t2 = P(a1r, R - l.depth * i1, l.y - 7);
-                var b = P(a0r, 96, l.y - 7), b2 = P(a1r, 96, l.y - 7);
+                var p = P(a0r, R - l.depth * i0, l.y - 7); var t2 = P(a1r, R - l.depth * i1, l.y - 7);
+                var b = P(a0r, 96, l.y - 7); var b2 = P(a1r, 96, l.y - 7);
                 Tri(top, v, c, b, p, t2, Under * 1.05f); Tri(top, v, c, b, t2, b2, Under);
                 Tri(top, v, c, p, t2, rim2, Under * (0.72f + 0.12f * (i % 2)));
             }

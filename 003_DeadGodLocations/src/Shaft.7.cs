@@ -102,14 +102,14 @@ namespace DeadGodLocations
             float[] heights = { 9f, 5.5f, 11f };
             for (int w = 0; w < 3; w++)
             {
-                var at = iw(benchRing, -0.02f + 0.12f * w, 0.5f - 0.1f * w, 0f);
+                var at = LedgePoint(benchRing, -0.02f + 0.12f * w, 0.5f - 0.1f * w, 0f);
                 Cavern.Tube(v, c, at, at + Vector3.up * heights[w], 1.25f, 1.1f, Hex("9fb0ae") * (0.9f + 0.1f * w), 7);
                 Cavern.Tube(v, c, at, at + Vector3.up * 0.9f, 1.7f, 1.5f, Hex("8a9c9a"), 7);
                 Shrooms.Stem(parent, at, heights[w], 1.3f);
                 for (int k = 0; k < 2; k++)
                     Tuft(v, c, at + new Vector3((float)rng.NextDouble() - 0.5f, 0f, (float)rng.NextDouble() - 0.5f) * 3.5f, 1f, rng);
             }
-            var bench = iw(benchRing, 0.2f, 0.62f, 0.5f);
+            var bench = LedgePoint(benchRing, 0.2f, 0.62f, 0.5f);
             var benchIn = In(bench);
             var benchSide = new Vector3(-benchIn.z, 0f, benchIn.x);
             // Only vertices added after this index, which are the bench, go into solid. The stalks
@@ -182,7 +182,7 @@ namespace DeadGodLocations
             Cavern.Tube(v, c, gapBody + Vector3.up * 1.9f, gapBody + Vector3.up * 6f, 0.07f, 0.07f, Hex("4f8a5c"), 4);
 
             // A camp on ring 10: rock, a hand reaching out, a lantern and its flame.
-            var camp = iw(10, 0.12f, 0.45f, 1.7f);
+            var camp = LedgePoint(10, 0.12f, 0.45f, 1.7f);
             var campIn = In(camp);
             Rock3(v, c, camp, 2.4f, rng);
             var campSide = new Vector3(-campIn.z, 0f, campIn.x);
@@ -202,7 +202,7 @@ namespace DeadGodLocations
             Cavern.Light(parent, flame + Vector3.up, Lantern, 10f, 1.4f);
 
             // A fallen miner on ring 4 with a pickaxe.
-            var miner = iw(4, 0.38f, 0.42f, 0f);
+            var miner = LedgePoint(4, 0.38f, 0.42f, 0f);
             var minerIn = In(miner);
             Skeleton(v, c, miner, minerIn, 1);
             if (!Models.PlaceBasis(v, c, "pickaxe", miner + minerIn * 0.7f + new Vector3(-minerIn.z, 0f, minerIn.x) * 0.5f, minerIn, Vector3.up,
@@ -215,7 +215,7 @@ namespace DeadGodLocations
             count += 5;
 
             // Glowing embers and a plank on ring 6.
-            var ember = iw(6, 0.2f, 0.5f, 0.9f);
+            var ember = LedgePoint(6, 0.2f, 0.5f, 0.9f);
             for (int k = 0; k < 9; k++)
             {
                 float ang = k * 0.7f;
@@ -228,7 +228,7 @@ namespace DeadGodLocations
             count++;
 
             // The shrine: a stepped dais on ring 12 with four glowing posts.
-            var shrine = iw(12, -0.26f, 0.5f, 0f);
+            var shrine = LedgePoint(12, -0.26f, 0.5f, 0f);
             Disc(v, c, solid, shrine + Vector3.up * 0.35f, 4.2f, 0.35f, Slab * 0.8f, Under);
             Disc(v, c, solid, shrine + Vector3.up * 0.7f, 3f, 0.35f, Slab * StepA, Under);
             for (int k = 0; k < 4; k++)
@@ -261,7 +261,7 @@ namespace DeadGodLocations
             // Signposts pointing along the climb and toward the core.
             foreach (int ring in new[] { 4, 8, 16 })
             {
-                var post = iw(ring, 0.3f, 0.12f, 0f);
+                var post = LedgePoint(ring, 0.3f, 0.12f, 0f);
                 // Reads Ledges[ring + 1], so ring 16 needs at least 17 ledges.
                 var toNext = End(Ledges[ring + 1], -1, 0f, 0.3f) - post; toNext.y = 0f; toNext.Normalize();
                 var toCore = In(post);
@@ -286,14 +286,14 @@ namespace DeadGodLocations
             // Glowing pools.
             foreach (int ring in new[] { 0, 16 })
             {
-                var pool = iw(ring, 0.3f, 0.18f, 0.02f);
+                var pool = LedgePoint(ring, 0.3f, 0.18f, 0.02f);
                 Pool(v, c, pool, 3.8f, rng, solid);
                 Cavern.Light(parent, pool + Vector3.up * 2.5f, GlowTeal, 14f, 1.3f);
                 count++;
             }
 
             // A leaning bell mushroom on ring 16.
-            var bellFoot = iw(16, -0.2f, 0.42f, 0f);
+            var bellFoot = LedgePoint(16, -0.2f, 0.42f, 0f);
             var lean = In(bellFoot) * 1.6f;
             // The knee carries a quarter of the lean and the crown all of it. The tip then drops
             // 0.9 while leaning 0.9 × lean further out.
@@ -316,7 +316,7 @@ namespace DeadGodLocations
             PusherSpots.Clear();
             foreach (int ring in new[] { 3, 9, 15 })
             {
-                var pad = iw(ring, -0.15f, 0.62f, 1.2f);
+                var pad = LedgePoint(ring, -0.15f, 0.62f, 1.2f);
                 var padBase = pad + Vector3.down * 1.4f;
                 var hub = padBase + Vector3.up * 0.6f;
                 float[] rr = { 4.6f, 4.3f, 3.1f, LaunchH, 1.5f, 0f };
@@ -367,7 +367,7 @@ namespace DeadGodLocations
             FlowerSpots.Clear();
             foreach (int ring in new[] { 4, 8, 16 })
             {
-                var bed = iw(ring, 0.05f, 0.72f, 0f);
+                var bed = LedgePoint(ring, 0.05f, 0.72f, 0f);
                 for (int f = 0; f < 7; f++)
                 {
                     // Seven flowers at 0.9 rad steps, each 0.5 to 2.1 from the bed centre.

@@ -129,6 +129,7 @@ namespace DeadGodLocations
             // launch. The jump count reset restores all air jumps.
             motor.Motor.ForceUnground(0.1f);
             motor.jumpCount = 0;
+            StartCoroutine(Back(body));
         }
 
         System.Collections.IEnumerator Back(CharacterBody body)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using RoR2;
 using UnityEngine;
 using UnityEngine.Rendering;
 

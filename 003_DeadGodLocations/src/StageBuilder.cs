@@ -124,6 +124,7 @@ namespace DeadGodLocations {
             Safe("Ambience", () => Ambience.Play(biome, root.transform));
             Safe("Heaven", () => Heaven.Add(data, root.transform));
             Safe("Weather", () => Weather.Add(data, root.transform));
+            Safe("AirParticles", () => AirParticles.Add(data, root.transform));
             yield return null;
 
             float liquid = data.HasLiquid ? data.liquidLevel : float.MinValue;

@@ -10,7 +10,7 @@ using UnityEngine.Networking;
 namespace DeadGodLocations
 {
     // Особенности миров: у каждого мира своя.
-    public static class WorldTraits
+    public static partial class WorldTraits
     {
         public enum ZoneKind { Heal, Slow, Ice }
 
@@ -331,7 +331,8 @@ namespace DeadGodLocations
                 case "Луга": return ru
                     ? "Целебная вода: в озере, ручьях и у водопадов раны затягиваются."
                     : "Healing waters: lakes, streams and waterfalls heal you.";
-                case "Лес": return ru
+                case "Лес":
+                case "Грибная пещера": return ru
                     ? "Телепорт наверху: лезь по спирали вдоль стен, фонари показывают путь. Оранжевые грибы бросают вверх и ловят в пропасти. Голубые грибы прячут от врагов и лечат. Светлячки кружат над тайниками."
                     : "The teleporter is at the top: climb the spiral along the walls, lanterns mark the way. Orange mushrooms launch you up and catch you in the abyss. Pale blue mushrooms hide you from enemies and heal. Fireflies circle above hidden chests.";
                 case "Каньоны": return ru

@@ -11,8 +11,8 @@ namespace DeadGodLocations
         public static Action<int, int> Prefetch;
         public static Func<int, int, bool> PrefetchReady;
 
-        public static string OracleDir => Path.Combine(
-            Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "oracle");
+        public static string OracleDir => System.IO.Path.Combine(
+            System.IO.Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "oracle");
 
         public static int SeedFor(Biome biome, int stage)
         {
