@@ -293,7 +293,9 @@ public static class Tiers
             if (Bridge(d, e.from, e.to, e.hf, e.ht, false, stone, !stone)) made++;
         }
 
-        // Paths: roads from the home to the spawn and the altar, trails from the home to the sites.
+        // Paths: roads from the home to the spawn and the altar, trails from the home to the sites,
+        // once the sites stand on fitting ground.
+        Tools.SnapSites(d, 30.0);
         var graph = new AStar2D();
         graph.ReserveSpace(N * N);
         for (int i = 0; i < N * N; i++)
@@ -428,16 +430,14 @@ public static class Tiers
     }
 
     /// <summary>A bridge and its deck (a sagging one unless stone), 4.4 m wide, running on flat
-    /// for 4 m past its ends; none where it would meet another deck at another height or pass over
-    /// the spawn, the altar or a site.</summary>
+    /// for 4 m past its ends; none where it would meet another deck at another height.</summary>
     static bool Bridge(LocationData d, V2 from, V2 to, double fromH, double toH, bool link, bool stone, bool sky)
     {
         if (d.DeckH.Length == 0) { d.DeckH = new float[N * N]; for (int i = 0; i < N * N; i++) d.DeckH[i] = float.NaN; }
         double sag = stone ? 0 : 0.03 * from.DistanceTo(to);
         var deck = new List<(int i, float h)>();
         ForLine(from, to, 2.2, 4, (i, t, _) => deck.Add((i, (float)(lerpf(fromH, toH, t) - sag * Math.Sin(PI * t)))));
-        bool Over(V2 p) => d.Sites.Count > 0 && p.DistanceTo(d.Sites[0].Pos) < 4;
-        if (deck.Any(c => (d.Deck[c.i] == 1 && Math.Abs(d.DeckH[c.i] - c.h) > 1) || Over(new V2(c.i % N * 2, c.i / N * 2)))) return false;
+        if (deck.Any(c => d.Deck[c.i] == 1 && Math.Abs(d.DeckH[c.i] - c.h) > 1)) return false;
         foreach (var (i, h) in deck) { d.Deck[i] = 1; d.DeckH[i] = float.IsNaN(d.DeckH[i]) ? h : Math.Max(d.DeckH[i], h); }
         d.Bridges.Add(new Bridge { From = from, To = to, Link = link, Stone = stone, Sky = sky, FromH = fromH, ToH = toH });
         Mark(d, from, 4); Mark(d, to, 4);

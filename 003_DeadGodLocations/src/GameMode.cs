@@ -66,7 +66,7 @@ namespace DeadGodLocations
                 var rng = new Xoroshiro128Plus(run.seed ^ 0x5EEDUL);
                 for (int i = order.Length - 2; i > 0; i--)
                 {
-                    int j = rng.RangeInt(0, i + 1);
+                    int j = rng.RangeInt(1, i + 1);
                     (order[i], order[j]) = (order[j], order[i]);
                 }
             }

@@ -56,6 +56,7 @@ namespace DeadGodLocations
             for (int j = 0; j < n; j++) for (int i = 0; i < n; i++)
             {
                 float x = (i + 0.5f) * Step, z = (j + 0.5f) * Step, from = top, above = float.PositiveInfinity;
+                bool highest = true;
                 // Every floor over the cell, from the top down; one under another needs 2.5 m. The
                 // floor above is the ceiling: none over the first, and a high one is open when allowed.
                 while (from > minY && Physics.Raycast(new Vector3(x, from, z), Vector3.down, out var hit, from - minY, mask, q))
@@ -71,10 +72,12 @@ namespace DeadGodLocations
                     var f = NodeFlags.None;
                     if (float.IsInfinity(ceiling) || HighCeilingIsOpen && ceiling > OpenAbove) f |= NodeFlags.NoCeiling;
                     if (hit.normal.y < 0.9f) f |= NodeFlags.NoChestSpawn;
-                    if (hit.normal.y >= 0.94f && !golem && (TeleporterFilter == null || TeleporterFilter(new Vector2(p.x, p.z)))
+                    // The teleporter stands on the highest floor of its cell, never under another one.
+                    if (highest && hit.normal.y >= 0.94f && !golem && (TeleporterFilter == null || TeleporterFilter(new Vector2(p.x, p.z)))
                         && Vector3.Distance(p, spawn) >= minSpacing) f |= NodeFlags.TeleporterOK;
                     (cells[j * n + i] ??= new List<int>()).Add(pos.Count);
                     pos.Add(p); flags.Add(f); golemOff.Add(golem);
+                    highest = false;
                 }
             }
 

@@ -358,9 +358,12 @@ namespace UnityEngine
     {
         internal Transform parentField;
         internal List<Transform> children = new List<Transform>();
-        public Vector3 localPosition { get; set; }
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public Vector3 localScale { get; set; } = Vector3.one;
+        internal static int moves; // bumped on each change of a local pose or parent, so physics knows its world boxes may be stale
+        Vector3 lp, ls = Vector3.one;
+        Quaternion lr = Quaternion.identity;
+        public Vector3 localPosition { get => lp; set { lp = value; moves++; } }
+        public Quaternion localRotation { get => lr; set { lr = value; moves++; } }
+        public Vector3 localScale { get => ls; set { ls = value; moves++; } }
 
         public Transform parent { get => parentField; set => SetParent(value, true); }
         public Transform root => parentField ? parentField.root : this;
@@ -405,6 +408,7 @@ namespace UnityEngine
             if (parentField) parentField.children.Remove(this);
             else scene.data?.roots.Remove(owner);
             parentField = p;
+            moves++;
             if (p) p.children.Add(this);
             else { owner.sceneField = scene; scene.data?.roots.Add(owner); }
             if (worldPositionStays)

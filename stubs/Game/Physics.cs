@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's physics (not Unity): colliders, rigidbodies that do not simulate, queries against the colliders, trigger messages once a frame.
 // Simplified: SphereCast and CheckCapsule march a sphere in half-radius steps (a SphereCast hit's point is the sphere's leading point); a convex MeshCollider is the 26-sided hull (k-DOP) round its vertices;
 // in a trigger pair two colliders that are neither sphere nor capsule meet as boxes, a mesh as its world box; shear from non-uniform parents is ignored.
+// Queries look only at the colliders in the cells of a grid over x and z that they reach; the grid is rebuilt when a collider is made or set, a transform moves or a mesh changes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,14 +35,17 @@ namespace UnityEngine
     public abstract class Collider : Component
     {
         static int made;
+        internal static int changes; // bumped when a collider is made or set, so the grid is rebuilt
         internal static readonly List<Collider> colliders = new List<Collider>();
         [NonSerialized] internal readonly int id = made++;
-        [NonSerialized] internal bool dirty = true;
+        [NonSerialized] internal int seen; // the last query that met it in the grid
+        [NonSerialized] bool unbuilt = true;
+        internal bool dirty { get => unbuilt; set { unbuilt = value; if (value) changes++; } }
         [NonSerialized] internal Vector3 lo, hi; // world box, empty until built
         [NonSerialized] (Transform t, Vector3 p, Quaternion r, Vector3 s)[] chain;
         bool on = true, trigger;
 
-        protected Collider() { colliders.Add(this); }
+        protected Collider() { colliders.Add(this); changes++; }
         public bool enabled { get => on; set => on = value; }
         public bool isTrigger { get => trigger; set => trigger = value; }
 
@@ -374,17 +378,61 @@ namespace UnityEngine
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static void SyncTransforms() { }
 
-        // The live, enabled, active colliders on the mask whose world box passes the test.
-        static List<Collider> Near(int mask, QueryTriggerInteraction q, Func<Collider, bool> test)
+        // The grid: square cells over x and z from (gx, gz), each listing the colliders whose world box reaches it.
+        static List<Collider>[] grid;
+        static MeshCollider[] meshes = new MeshCollider[0];
+        static float gx, gz, gx1, gz1, cell;
+        static int gn, gm, movesSeen = -1, changesSeen = -1, query;
+
+        // Refreshes every collider and rebuilds the grid once a collider, transform or mesh has changed since the last build.
+        static void Index()
         {
+            if (movesSeen == Transform.moves && changesSeen == Collider.changes && meshes.All(m => !m.Stale())) return;
+            var live = new List<Collider>();
+            foreach (Collider c in Collider.colliders)
+                if (!c.destroyed) { c.Refresh(); if (c.lo.x <= c.hi.x && c.lo.z <= c.hi.z) live.Add(c); }
+            movesSeen = Transform.moves; changesSeen = Collider.changes;
+            meshes = Collider.colliders.OfType<MeshCollider>().Where(m => !m.destroyed).ToArray();
+            gx = gz = float.PositiveInfinity; gx1 = gz1 = float.NegativeInfinity;
+            foreach (Collider c in live) { gx = Math.Min(gx, c.lo.x); gz = Math.Min(gz, c.lo.z); gx1 = Math.Max(gx1, c.hi.x); gz1 = Math.Max(gz1, c.hi.z); }
+            cell = Math.Max(Math.Max(gx1 - gx, gz1 - gz) / Mathf.Clamp((int)Math.Sqrt(live.Count), 1, 256), 1e-3f) * 1.0001f;
+            gn = Cell(gx1, gx, int.MaxValue) + 1; gm = Cell(gz1, gz, int.MaxValue) + 1;
+            grid = new List<Collider>[gn * gm];
+            foreach (Collider c in live)
+                for (int j = Cell(c.lo.z, gz, gm); j <= Cell(c.hi.z, gz, gm); j++)
+                    for (int i = Cell(c.lo.x, gx, gn); i <= Cell(c.hi.x, gx, gn); i++)
+                        (grid[j * gn + i] ??= new List<Collider>()).Add(c);
+        }
+
+        static int Cell(float v, float from, int n) => Mathf.Clamp((int)((v - from) / cell), 0, n - 1);
+        static float On(Vector3 o, Vector3 d, float t, int k) => Math.Abs(Collider.At(d, k)) < 1e-12f ? Collider.At(o, k) : Collider.At(o, k) + Collider.At(d, k) * t;
+
+        // The live, enabled, active colliders on the mask whose world box passes the test, among those in the cells that
+        // the path o + d t, t0 <= t <= t1, widened by pad, crosses; newest first, as they were made.
+        static List<Collider> Near(int mask, QueryTriggerInteraction q, Vector3 o, Vector3 d, float t0, float t1, float pad, Func<Collider, bool> test)
+        {
+            Index();
             var list = new List<Collider>();
-            for (int i = Collider.colliders.Count - 1; i >= 0; i--)
+            int k = 0, now = ++query;
+            pad += 0.05f;
+            if (!Collider.Slab(o.x, d.x, gx - pad, gx1 + pad, ref t0, ref t1, ref k, 0) || !Collider.Slab(o.z, d.z, gz - pad, gz1 + pad, ref t0, ref t1, ref k, 2)) return list;
+            float za = On(o, d, t0, 2), zb = On(o, d, t1, 2);
+            for (int j = Cell(Math.Min(za, zb) - pad, gz, gm); j <= Cell(Math.Max(za, zb) + pad, gz, gm); j++)
             {
-                Collider c = Collider.colliders[i];
-                if (c.destroyed || !c.enabled || (mask & (1 << c.gameObject.layer)) == 0 || c.isTrigger && q == QueryTriggerInteraction.Ignore) continue;
-                c.Refresh();
-                if (test(c) && c.gameObject.activeInHierarchy) list.Add(c);
+                // The part of the path over this row of cells.
+                float a = t0, b = t1;
+                if (!Collider.Slab(o.z, d.z, gz + j * cell - pad, gz + (j + 1) * cell + pad, ref a, ref b, ref k, 2)) continue;
+                float xa = On(o, d, a, 0), xb = On(o, d, b, 0);
+                for (int i = Cell(Math.Min(xa, xb) - pad, gx, gn); i <= Cell(Math.Max(xa, xb) + pad, gx, gn); i++)
+                    foreach (Collider c in grid[j * gn + i] ?? Enumerable.Empty<Collider>())
+                    {
+                        if (c.seen == now) continue;
+                        c.seen = now;
+                        if (c.destroyed || !c.enabled || (mask & (1 << c.gameObject.layer)) == 0 || c.isTrigger && q == QueryTriggerInteraction.Ignore) continue;
+                        if (test(c) && c.gameObject.activeInHierarchy) list.Add(c);
+                    }
             }
+            list.Sort((x, y) => y.id.CompareTo(x.id));
             return list;
         }
 
@@ -394,7 +442,7 @@ namespace UnityEngine
         static IEnumerable<RaycastHit> Hits(Vector3 o, Vector3 d, float max, int mask, QueryTriggerInteraction q)
         {
             d = d.normalized;
-            foreach (Collider c in Near(mask, q, x =>
+            foreach (Collider c in Near(mask, q, o, d, 0f, max, 0f, x =>
             {
                 float t0 = 0f, t1 = max;
                 int k = 0;
@@ -425,10 +473,10 @@ namespace UnityEngine
             Raycast(start, end - start, out _, (end - start).magnitude, layerMask, q);
 
         public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q) =>
-            Near(layerMask, q, Inside(position - Vector3.one * radius, position + Vector3.one * radius)).Any(c => c.Touches(position, radius));
+            Near(layerMask, q, position, Vector3.zero, 0f, 0f, radius, Inside(position - Vector3.one * radius, position + Vector3.one * radius)).Any(c => c.Touches(position, radius));
 
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction q) =>
-            Near(layerMask, q, Inside(Vector3.Min(start, end) - Vector3.one * radius, Vector3.Max(start, end) + Vector3.one * radius))
+            Near(layerMask, q, start, end - start, 0f, 1f, radius, Inside(Vector3.Min(start, end) - Vector3.one * radius, Vector3.Max(start, end) + Vector3.one * radius))
                 .Any(c => Sweep(c, start, end, radius));
 
         // The sphere moves until it first touches a collider it did not touch at the start; the contact is refined by halving.
@@ -436,7 +484,7 @@ namespace UnityEngine
         {
             Vector3 d = direction.normalized, end = origin + d * maxDistance;
             var hits = new List<RaycastHit>();
-            foreach (Collider c in Near(layerMask, q, Inside(Vector3.Min(origin, end) - Vector3.one * radius, Vector3.Max(origin, end) + Vector3.one * radius)))
+            foreach (Collider c in Near(layerMask, q, origin, d, 0f, maxDistance, radius, Inside(Vector3.Min(origin, end) - Vector3.one * radius, Vector3.Max(origin, end) + Vector3.one * radius)))
             {
                 if (c.Touches(origin, radius)) continue;
                 float step = Math.Max(radius * 0.5f, 1e-3f), limit = Math.Min(maxDistance, (c.hi - c.lo).magnitude + (origin - c.lo).magnitude + radius);

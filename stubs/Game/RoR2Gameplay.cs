@@ -1,5 +1,6 @@
 // Stand-in for the game's (RoR2) characters, directors, interactables and content defs (not the game): plain
-// components that keep what the mod sets; directors spawn a card's prefab at the rule's position; health takes damage.
+// components that keep what the mod sets; directors spawn a card's prefab at the rule's position; health takes damage;
+// a jump volume launches a motor; a meteor storm drops meteors that hurt the bodies near their impact.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -69,11 +70,13 @@ namespace RoR2
         void OnEnable() => Tracked<CharacterMaster>.list.Add(this);
         void OnDisable() => Tracked<CharacterMaster>.list.Remove(this);
 
-        // A plain body: health, motor, input and team, in the active scene.
+        // A plain body: health, motor, input, team and a capsule (on a layer of its own, off the world's) that sets off triggers, in the active scene.
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
-            var go = new GameObject("PlayerBody");
+            var go = new GameObject("PlayerBody") { layer = 8 };
             go.transform.position = position; go.transform.rotation = rotation;
+            var hull = go.AddComponent<CapsuleCollider>();
+            hull.center = Vector3.up; hull.radius = 0.5f; hull.height = 2f;
             go.AddComponent<TeamComponent>().teamIndex = teamIndex;
             go.AddComponent<HealthComponent>();
             go.AddComponent<CharacterMotor>();
@@ -390,6 +393,19 @@ namespace RoR2
         public bool disableFallDamage, AllowAirControl;
         public UnityEvent<CharacterBody> onJump;
         public string jumpSoundString;
+
+        // Plain launch: a motor with authority that stands in the volume takes its jump velocity and leaves the ground.
+        void OnTriggerStay(Collider other)
+        {
+            var motor = other.GetComponent<CharacterMotor>();
+            if (!motor || !motor.hasEffectiveAuthority || motor.doNotTriggerJumpVolumes) return;
+            motor.velocity = jumpVelocity;
+            motor.disableAirControlUntilCollision = !AllowAirControl;
+            motor.Motor.ForceUnground();
+            var body = other.GetComponent<CharacterBody>();
+            if (disableFallDamage && body) body.AddTimedBuff(JunkContent.Buffs.IgnoreFallDamage, time + 1f);
+            onJump?.Invoke(body);
+        }
     }
 
     public class MeteorStormController : MonoBehaviour
@@ -400,6 +416,33 @@ namespace RoR2
         public float waveMinInterval, waveMaxInterval, ownerDamage, blastDamageCoefficient = 1f, blastRadius = 8f, impactDelay = 2f;
         public bool isCrit;
         List<object> meteorList = new List<object>();
+
+        // Plain storm on the server: one meteor a wave on the ground within 20 m of the storm, each striking every body
+        // within blastRadius for ownerDamage × blastDamageCoefficient impactDelay later; the storm ends with its last meteor.
+        public class Meteor { public Vector3 impactPosition; public float impactTime; }
+        float nextWave;
+
+        void Update()
+        {
+            if (!NetworkServer.active) return;
+            if (waveCount > 0 && Time.time >= nextWave)
+            {
+                waveCount--;
+                nextWave = Time.time + UnityEngine.Random.Range(waveMinInterval, waveMaxInterval);
+                Vector2 r = UnityEngine.Random.insideUnitCircle * 20f;
+                Vector3 p = transform.position + new Vector3(r.x, 0f, r.y);
+                if (Physics.Raycast(p + Vector3.up * 60f, Vector3.down, out RaycastHit hit, 300f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) p = hit.point;
+                meteorList.Add(new Meteor { impactPosition = p, impactTime = Time.time + impactDelay });
+            }
+            foreach (Meteor m in meteorList.Cast<Meteor>().Where(m => Time.time >= m.impactTime).ToList())
+            {
+                meteorList.Remove(m);
+                foreach (CharacterBody b in CharacterBody.readOnlyInstancesList.ToList())
+                    if (b && b.healthComponent && Vector3.Distance(b.corePosition, m.impactPosition) <= blastRadius)
+                        b.healthComponent.TakeDamage(new DamageInfo { damage = ownerDamage * blastDamageCoefficient, position = m.impactPosition });
+            }
+            if (waveCount <= 0 && meteorList.Count == 0) Destroy(gameObject);
+        }
     }
 }
 

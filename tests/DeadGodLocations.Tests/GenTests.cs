@@ -16,6 +16,7 @@ public class GenTests
         foreach (V2 p in new[] { data.Spawn, data.Altar }) { Assert.InRange(p.x, 0, 560); Assert.InRange(p.y, 0, 560); }
         Assert.DoesNotContain(Tools.Check(data, 196.0).Reasons, r => r.StartsWith("до алтаря"));
         Assert.Equal(Generator.OptionsFor(data.Title)["home"], data.Sites[0].Kind);
+        Assert.NotEmpty(data.Paths);
         Assert.Equal(data.Paths.Count, data.PathIsTrail.Count);
         Assert.Equal(data.Fingerprint(), Generator.Make(loc, 1).Fingerprint());
         Assert.NotEqual(data.Fingerprint(), Generator.Make(loc, 2).Fingerprint());
