@@ -83,6 +83,12 @@ void Print()
     Console.WriteLine("spawn points: " + string.Join(" ", UnityEngine.Object.FindObjectsOfType<SpawnPoint>().Select(s => s.transform.position)));
     Console.WriteLine($"player at {PlayerBody().transform.position}");
     Console.WriteLine("teleporter: " + (TeleporterInteraction.instance ? TeleporterInteraction.instance.transform.position.ToString() : "none"));
+    // The pause screen, as the game opens it on Escape: the seed label shows on the HUD and there.
+    var pause = new GameObject("PauseScreen").AddComponent<RoR2.UI.PauseScreenController>();
+    EngineLoop.Tick();
+    foreach (var label in UnityEngine.Object.FindObjectsOfType<SeedLabel>())
+        Console.WriteLine($"seed label ({label.transform.parent.name}): {label.text.text.Replace("\n", " / ")}");
+    UnityEngine.Object.Destroy(pause.gameObject);
     Console.WriteLine("interactables: " + string.Join(", ", UnityEngine.Object.FindObjectsOfType<PurchaseInteraction>()
         .GroupBy(p => p.name.Replace("(Clone)", "")).OrderBy(g => g.Key).Select(g => $"{g.Key} ×{g.Count()}")));
 }

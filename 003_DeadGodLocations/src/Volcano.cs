@@ -63,7 +63,7 @@ namespace DeadGodLocations
             {
                 Eruption e = holder.AddComponent<Eruption>();
                 e.crater = mid + Vector3.up * (CraterTop - 4f);
-                e.runner = WorldTraits.Runner(parent);
+                e.runner = WorldTraits.Runner(parent.root);
             });
             Plugin.Log.LogInfo("[DGL] вулкан: конус " + CraterTop.ToString("0") + " м в середине, базальтовых переходов " + columns);
         }

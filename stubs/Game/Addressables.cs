@@ -44,7 +44,7 @@ namespace UnityEngine.AddressableAssets
             if (!holder) { holder = new GameObject("Addressables"); holder.SetActive(false); Object.DontDestroyOnLoad(holder); }
             var go = new GameObject(name);
             go.transform.SetParent(holder.transform, false);
-            if (name == "ClassicRun") { go.AddComponent<NetworkIdentity>(); go.AddComponent<Run>(); }
+            if (name == "ClassicRun") { go.AddComponent<NetworkIdentity>(); go.AddComponent<Run>().startingSceneGroup = LoadAssetAsync<SceneCollection>("RoR2/Base/SceneGroups/sgStage1.asset").WaitForCompletion(); }
             else if (name == "MeteorStorm") go.AddComponent<MeteorStormController>();
             else if (name == "Teleporter") go.AddComponent<TeleporterInteraction>();
             else if (name.StartsWith("Chest") || name.StartsWith("Shrine")) go.AddComponent<PurchaseInteraction>();

@@ -204,6 +204,8 @@ namespace RoR2
         public static List<SceneDef> allSceneDefs = new List<SceneDef>();
         public static SceneDef FindSceneDef(string name) => allSceneDefs.FirstOrDefault(s => s.cachedName == name);
 
+        static SceneCollection Group(string name) => UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<SceneCollection>($"RoR2/Base/SceneGroups/{name}.asset").WaitForCompletion();
+
         [InitDuringStartupPhase(GameInitPhase.Catalogs)]
         static void Init()
         {
@@ -214,6 +216,13 @@ namespace RoR2
                 sd.sceneType = n == "title" ? SceneType.Menu : SceneType.Stage;
                 allSceneDefs.Add(sd);
             }
+            // A normal run's stage groups (sgStage1-5, and loopSgStage1-5 alike): two stages of the list above a tier, in its order;
+            // each stage leads to the next tier's group, the last tier to moon2.
+            for (int tier = 1; tier <= 5; tier++)
+                foreach (string key in new[] { "sgStage", "loopSgStage" })
+                    Group(key + tier)._sceneEntries = allSceneDefs.Skip(2 * tier - 1).Take(2).Select(d => new SceneCollection.SceneEntry { sceneDef = d, weight = 1f }).ToArray();
+            for (int i = 1; i <= 10; i++) allSceneDefs[i].destinationsGroup = Group(i > 8 ? "sgMoon" : "sgStage" + ((i + 1) / 2 + 1));
+            Group("sgMoon")._sceneEntries = new[] { new SceneCollection.SceneEntry { sceneDef = FindSceneDef("moon2"), weight = 1f } };
             allSceneDefs.AddRange(ContentManager.packs.SelectMany(p => p.sceneDefs));
             availability.MakeAvailable();
         }

@@ -41,18 +41,18 @@ public class GenTests
     }
 
     [Fact]
-    public void MakeKeepsTheFirstPassingOrBestAttempt()
+    public void MakeKeepsTheBestAttemptWhenNonePasses()
     {
-        const int loc = 6, seed = 3;
+        // Dead Lands on this seed fails Check on all six attempts.
+        const int loc = 6, seed = 26969;
         var scores = Enumerable.Range(0, 6).Select(a =>
         {
             LocationData once = Generator.MakeOnce(loc, seed + a * 100003);
             Tools.SnapSites(once, 30.0);
             return Tools.Check(once, 196.0).Reasons.Sum(r => r.StartsWith("до алтаря") ? 1000 : r.StartsWith("алтарь слишком") ? 100 : 1);
         }).ToList();
-        Assert.NotEqual(0, scores[0]);
-        int first = scores.IndexOf(0);
-        Assert.Equal(first >= 0 ? first : scores.IndexOf(scores.Min()), Generator.Make(loc, seed).Retries);
+        Assert.DoesNotContain(0, scores);
+        Assert.Equal(scores.IndexOf(scores.Min()), Generator.Make(loc, seed).Retries);
     }
 
     [Fact]
