@@ -43,4 +43,21 @@ public class RunTests
         }
         Assert.Equal(new[] { "dgl_meadows", "dgl_forest", "dgl_canyons", "dgl_swamp", "dgl_snow", "dgl_volcano", "dgl_deadlands", "moon2" }, scenes);
     }
+
+    [Fact]
+    public void MenuWithoutEclipseAndSkipWithoutRunDoNothing()
+    {
+        Host.Title();
+        int from = Host.Log.Length;
+        var bare = new GameObject("Bare Menu").AddComponent<RoR2.UI.MainMenu.MainMenuController>();
+        EngineLoop.Tick();
+        Assert.Contains("[DGL] не нашёл кнопку Eclipse в меню", Host.Log.Substring(from));
+        Assert.Empty(bare.GetComponentsInChildren<HGButton>(true));
+        // At the menu there is no run, so N changes nothing.
+        new GameObject("skip").AddComponent<StageSkip>();
+        Input.Press(KeyCode.N);
+        EngineLoop.Run(1f);
+        Assert.Equal("title", Scene);
+        Assert.DoesNotContain("[DGL] N:", Host.Log.Substring(from));
+    }
 }
