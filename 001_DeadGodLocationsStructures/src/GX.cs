@@ -41,7 +41,7 @@ public static class GX
         return h < 0 ? h + 1 : h;
     }
 
-    public static int RoundI32(double v) => (int)Math.Round(v, MidpointRounding.AwayFromZero);
+    public static int RoundI32(double v) => (int)GD.roundi(v);
 
     /// <summary>A spatial hash of an integer triple, for seeding a per-position rng.</summary>
     public static long HashV3i(int x, int y, int z) => ((long)x * 73856093L) ^ ((long)y * 19349663L) ^ ((long)z * 83492791L);

@@ -18,12 +18,7 @@ namespace DeadGodLocations
                 var col = go.AddComponent<SphereCollider>();
                 col.isTrigger = true;
                 col.radius = 1.5f;
-                var glow = go.AddComponent<Light>();
-                glow.type = LightType.Point;
-                glow.color = new Color(0.8f, 0.65f, 1f);
-                glow.range = 6f;
-                glow.intensity = 2f;
-                glow.shadows = LightShadows.None;
+                Cavern.Light(go.transform, at, new Color(0.8f, 0.65f, 1f), 6f, 2f);
                 go.AddComponent<Wisp>();
             }
 
