@@ -183,7 +183,7 @@ public static class Rivers
 						foreach (var c in crossings)
 						{
 							var cp = c.p;
-							if (cp.DistanceTo(new V3(x.x, 0, x.y)) < 6.0)
+							if (new V2(cp.x, cp.z).DistanceTo(x) < 6.0)
 							{
 								dup = true;
 							}

@@ -18,6 +18,9 @@ public class GenTests
         Assert.Equal(Generator.OptionsFor(data.Title)["home"], data.Sites[0].Kind);
         Assert.NotEmpty(data.Paths);
         Assert.Equal(data.Paths.Count, data.PathIsTrail.Count);
+        // A chute meets a path once, though on seed 1 the volcano's meets one at nearby points well above height 0.
+        foreach (Fall fall in data.Falls)
+            Assert.All(fall.Crossings, c => Assert.Single(fall.Crossings, o => new V2(o.at.x, o.at.z).DistanceTo(new V2(c.at.x, c.at.z)) < 6.0));
         Assert.Equal(data.Fingerprint(), Generator.Make(loc, 1).Fingerprint());
         Assert.NotEqual(data.Fingerprint(), Generator.Make(loc, 2).Fingerprint());
     }
