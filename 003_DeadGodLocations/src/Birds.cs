@@ -93,7 +93,7 @@ namespace DeadGodLocations
                 // guards against tiny values.
                 float a = t * bd.speed / Mathf.Max(bd.radius, 1f) + bd.phase;
                 float flap = Mathf.Sin(t * 7f + bd.phase * 5f) * 0.55f;
-                float yaw = -a; // тангенс круга, вершины смотрят в +z
+                float yaw = a; // тангенс круга, вершины смотрят в +z
                 float cy = Mathf.Cos(yaw), sy = Mathf.Sin(yaw);
                 var pos = bd.home + new Vector3(
                     Mathf.Cos(a) * bd.radius, bd.height + Mathf.Sin(a * 3f) * 2f, Mathf.Sin(a) * bd.radius);
