@@ -200,15 +200,27 @@ namespace DeadGodLocations
             if (twoSided)
             {
                 // Appends a second copy of every triangle with the last two indices swapped, so
-                // the back face is drawn too. Vertices are shared and the index count doubles.
+                // the back face is drawn too. The back uses its own copy of the vertices so each
+                // side gets its own normals; vertex and index counts double.
+                var verts = mesh.vertices;
+                var uvs = mesh.uv;
+                int n = verts.Length;
+                var verts2 = new Vector3[n * 2];
+                verts.CopyTo(verts2, 0);
+                verts.CopyTo(verts2, n);
+                var uvs2 = new Vector2[n * 2];
+                uvs.CopyTo(uvs2, 0);
+                uvs.CopyTo(uvs2, n);
+                mesh.vertices = verts2;
+                mesh.uv = uvs2;
                 var tris = mesh.triangles;
                 var rev = new int[tris.Length * 2];
                 tris.CopyTo(rev, 0);
                 for (int i = 0; i < tris.Length; i += 3)
                 {
-                    rev[tris.Length + i] = tris[i];
-                    rev[tris.Length + i + 1] = tris[i + 2];
-                    rev[tris.Length + i + 2] = tris[i + 1];
+                    rev[tris.Length + i] = tris[i] + n;
+                    rev[tris.Length + i + 1] = tris[i + 2] + n;
+                    rev[tris.Length + i + 2] = tris[i + 1] + n;
                 }
                 mesh.triangles = rev;
             }
