@@ -353,7 +353,7 @@ namespace DeadGodLocations {
                 col *= 1f - nn * 0.05f;
                 // This is 0 on faces flatter than |normal.y| 0.62 and 1 on faces steeper than
                 // 0.35, smooth in between. Flat ground keeps only the noise tint above.
-                float slope = 1f - Mathf.SmoothStep(0.35f, 0.62f, Mathf.Abs(fn.y));
+                float slope = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.35f, 0.62f, Mathf.Abs(fn.y)));
                 if (slope > 0f) {
                     float ev = (a.y + b.y + c.y) / 3f;
                     float ex = (a.x + b.x + c.x) / 3f, ez = (a.z + b.z + c.z) / 3f;
