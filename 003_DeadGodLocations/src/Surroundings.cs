@@ -33,8 +33,8 @@ namespace DeadGodLocations
             var backdrop = Look.Html(Atmosphere.For(d.location).backdrop);
             if (rockFar != null && !vf)
             {
-                float s = rng.Next01() * Mathf.PI * 2;
-                while (s < Mathf.PI * 2 + 0.01f)
+                float s = rng.Next01() * Mathf.PI * 2, s0 = s;
+                while (s < s0 + Mathf.PI * 2 + 0.01f)
                 {
                     s += rng.Range(0.25f, 0.6f);
                     // A radius of 168 to 205, scaled by 1.4, puts the near ring 235 to 287 units
