@@ -237,18 +237,22 @@ namespace DeadGodLocations
                 // edge is ≈ 11.62; at 31 m they are about 3.97 and 10.47.
                 var inner = rootR * (1.25f - 0.55f * end / trunk);
                 var r = inner + 6.5f;
+                // Angle at which the stair rises through this deck; the deck is left open just
+                // before it so the stair can pass.
+                var cross = phase + turn * (end - 0.4f) / top;
 
                 for (int k = 0; k < 16; k++)
                 {
                     var a0 = k * 6.2832f / 16;
                     var a1 = (k + 1) * 6.2832f / 16;
-                    Cavern.Quad(verts, cols, R(foot, a0, r, end), R(foot, a1, r, end), R(foot, a1, inner, end), R(foot, a0, inner, end), Plank * (0.92f + 0.08f * (k % 2)));
+                    var hole = StairGap(a0, a1, cross);
+                    if (!hole) Cavern.Quad(verts, cols, R(foot, a0, r, end), R(foot, a1, r, end), R(foot, a1, inner, end), R(foot, a0, inner, end), Plank * (0.92f + 0.08f * (k % 2)));
                     Cavern.Quad(verts, cols, R(foot, a1, r, end - 0.5f), R(foot, a0, r, end - 0.5f), R(foot, a0, r, end), R(foot, a1, r, end), Plank * 0.7f);       // боковина
-                    Cavern.Quad(verts, cols, R(foot, a1, inner, end - 0.5f), R(foot, a0, inner, end - 0.5f), R(foot, a0, r, end - 0.5f), R(foot, a1, r, end - 0.5f), Plank * 0.55f);
+                    if (!hole) Cavern.Quad(verts, cols, R(foot, a1, inner, end - 0.5f), R(foot, a0, inner, end - 0.5f), R(foot, a0, r, end - 0.5f), R(foot, a1, r, end - 0.5f), Plank * 0.55f);
                     if (k % 2 == 0) Cavern.Box(verts, cols, R(foot, a0, r - 0.2f, end), R(foot, a0, r - 0.2f, end + 1.1f), new Vector3(1, 0, 0), 0.1f, 0.1f, BarkDark);
                     var g = R(foot, a0, (inner + r) * 0.5f, end - 0.25f);
                     var gn = R(foot, a1, (inner + r) * 0.5f, end - 0.25f);
-                    BoxCol(root.transform, (g + gn) / 2, new Vector3(r - inner, 0.5f, (gn - g).magnitude + 0.3f), Quaternion.LookRotation(gn - g, Vector3.up));
+                    if (!hole) BoxCol(root.transform, (g + gn) / 2, new Vector3(r - inner, 0.5f, (gn - g).magnitude + 0.3f), Quaternion.LookRotation(gn - g, Vector3.up));
                     var p0 = R(foot, a0, r, end + 0.6f);
                     var p1 = R(foot, a1, r, end + 0.6f);
                     BoxCol(root.transform, (p0 + p1) / 2, new Vector3(0.15f, 1.2f, (p1 - p0).magnitude + 0.2f), Quaternion.LookRotation(p1 - p0, Vector3.up));
@@ -303,6 +307,14 @@ namespace DeadGodLocations
 
             // высокая точка — на верхнем настиле
             Shrooms.HighSpots.Add(R(foot, phase + 3.2f, rootR * (1.25f - 0.55f * top / trunk) + 3.4f, top + 0.2f));
+        }
+
+        static bool StairGap(float a0, float a1, float cross)
+        {
+            // Within 135° before the stair reaches a deck it runs less than about 3.7 m under it,
+            // too little head room, so deck segments there stay open.
+            var d = Mathf.DeltaAngle((a0 + a1) * 0.5f * Mathf.Rad2Deg, cross * Mathf.Rad2Deg);
+            return d > 0f && d < 135f;
         }
 
         static Vector3 R(Vector3 foot, float a, float r, float y)

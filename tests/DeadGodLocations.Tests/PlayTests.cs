@@ -208,6 +208,12 @@ public class PlayTests : IDisposable
         EngineLoop.Run(0.3f);
         Assert.True(Player.HasBuff(RoR2Content.Buffs.Slow80) && !flyer.HasBuff(RoR2Content.Buffs.Slow50) && !flyer.HasBuff(RoR2Content.Buffs.Slow80));
         Assert.NotEqual(wispWas, wisp.transform.position);
+        // The elder tree's stair climbs through its lower decks: from its steps in the last 3 m under a deck, 1.8 m of head room.
+        BoxCollider[] tree = All<Transform>().Single(t => t.name == "Elder Tree").GetComponentsInChildren<BoxCollider>();
+        float[] decks = tree.Where(b => Mathf.Abs(b.size.x - 6.5f) < 0.01f).Select(b => b.transform.position.y + 0.25f).Distinct().OrderBy(y => y).Take(2).ToArray();
+        Vector3[] under = tree.Where(b => b.size.x == 3.2f).Select(b => b.transform.position + Vector3.up * 0.3f).Where(p => decks.Any(y => p.y > y - 3f && p.y < y - 0.6f)).ToArray();
+        Assert.NotEmpty(under);
+        Assert.All(under, p => Assert.False(Physics.Raycast(p, Vector3.up, 1.8f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)));
 
         // On ice the acceleration falls to 0.22 of its base, and comes back off it; the blizzard blows.
         Run.instance.AdvanceStage(SceneCatalog.FindSceneDef("dgl_snow"));
