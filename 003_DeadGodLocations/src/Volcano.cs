@@ -244,7 +244,7 @@ namespace DeadGodLocations
             // matches at i = 0 and i = 64.
             rad *= 1f + 0.12f * (Mathf.PerlinNoise(Mathf.Cos(ang) * 2f + ox, t * 3f) - 0.5f) * 2f;
             // The height goes from -8 m to 88 m (CraterTop), plus or minus 1.5 m of noise.
-            float y = -8f + 96f * t + 3f * (Mathf.PerlinNoise(ang * 1.7f + ox, t * 5f) - 0.5f);
+            float y = -8f + 96f * t + 3f * (Mathf.PerlinNoise(Mathf.Cos(ang) * 1.7f + ox, Mathf.Sin(ang) * 1.7f + t * 5f) - 0.5f);
             return mid + new Vector3(Mathf.Cos(ang) * rad, y, Mathf.Sin(ang) * rad);
         }
 

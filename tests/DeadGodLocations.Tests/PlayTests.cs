@@ -258,6 +258,9 @@ public class PlayTests : IDisposable
         Assert.True(player.healthComponent.health <= full * 0.85f + 0.01f);
         Assert.True(All<Light>().Single(l => l.name == "Crater Glow").intensity > 5f);
         Assert.Contains("[DGL] метеоры: волн 22,", Host.Log.Substring(from));
+        // The cone closes on itself: where its first and last columns meet, they stand at one height.
+        Vector3[] cone = All<MeshCollider>().Single(c => c.name == "volcano solid").sharedMesh.vertices;
+        Assert.All(cone.GroupBy(p => (Mathf.Round(p.x * 100f), Mathf.Round(p.z * 100f))), g => Assert.InRange(g.Max(p => p.y) - g.Min(p => p.y), 0f, 0.01f));
         Assert.Equal("", errors.ToString());
     }
 
