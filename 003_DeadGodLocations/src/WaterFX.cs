@@ -72,7 +72,8 @@ namespace DeadGodLocations {
         public static void Scroll(GameObject host, Material m, Vector2 speed) {
             // One WaterScroll per host collects every scrolled material. mats and speeds are
             // parallel lists and must grow together.
-            var s = host.GetComponent<WaterScroll>() ?? host.AddComponent<WaterScroll>();
+            var s = host.GetComponent<WaterScroll>();
+            if (!s) s = host.AddComponent<WaterScroll>();
             s.mats.Add(m); s.speeds.Add(speed);
         }
 
