@@ -274,7 +274,7 @@ namespace DeadGodLocations
                         float cloud = Mathf.Clamp01((cmap - cover) / 0.16f) * skyW;
                         // Clouds fade in between w 0.08 and 0.28 and out between 0.6 and 0.95, so
                         // there are none at the horizon or straight overhead.
-                        cloud *= Mathf.SmoothStep(0f, 1f, (w - 0.08f) / 0.20f) * (1f - Mathf.SmoothStep(0.6f, 0.95f, w));
+                        cloud *= Mathf.SmoothStep(0f, 1f, (w - 0.08f) / 0.20f) * (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.6f, 0.95f, w)));
                         if (cloud > 0f)
                         {
                             float sunward2 = toSun != Vector3.zero ? Mathf.Max(0f, Vector3.Dot(nd, toSun)) : 0f;

@@ -625,7 +625,7 @@ namespace DeadGodLocations
                 // The power of 2.2 narrows the strips into sharp folds, and strips2 varies their
                 // strength along the band.
                 float fold = Mathf.Clamp01(Mathf.Pow(strips, 2.2f) * 1.6f * (0.45f + 0.75f * strips2));
-                float on = Mathf.SmoothStep(0.15f, 0.8f, start) * 0.8f + 0.2f;
+                float on = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.15f, 0.8f, start)) * 0.8f + 0.2f;
                 // one thickness for both falloffs, so the stripe stays one band
                 float thick = 0.35f + 0.65f * Mathf.Pow(strips2, 1.5f);
                 for (int v = 0; v < 256; v++)
@@ -639,7 +639,7 @@ namespace DeadGodLocations
                     float b = lift * fB * fold;
                     // a short falloff at the foot and a longer one on the folds
                     float intensity = (a * 0.55f + b * 1.1f) * on;
-                    intensity *= 1f - Mathf.SmoothStep(0.75f, 1f, r);
+                    intensity *= 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.75f, 1f, r));
                     // the colours run up the stripe in bands: green at the foot,
                     // then turquoise, violet, and rose last
                     Color color = (r < 0.25f ? Color.Lerp(green, mint, r / 0.25f)
