@@ -217,7 +217,7 @@ public static partial class Shaft
     {
         var u = Axis(Spawn.y) - Spawn; u.y = 0f; u.Normalize();
         var right = Vector3.Cross(Vector3.up, u);
-        var s = new Rnd { C1 = Spawn + u * 15f - right * 15f, C2 = Spawn + u * 27f + right * 19f, r2 = 12f, S = Spawn };
+        var s = new StartLayout { C1 = Spawn + u * 15f - right * 15f, C2 = Spawn + u * 27f + right * 19f, r2 = 12f, S = Spawn };
         return Clear(p, r, ref s);
     }
 

@@ -77,7 +77,7 @@ namespace DeadGodLocations
         /// ledge, a giant top, the circle of radius 12 around C1, or the circle of radius r2 + 2
         /// around C2.
         /// </summary>
-        static bool Clear(Vector3 p, float rad, ref Rnd R)
+        static bool Clear(Vector3 p, float rad, ref StartLayout R)
         {
             for (int i = 1; i < Mathf.Min(6, Ledges.Count); i++)
             {
@@ -111,10 +111,10 @@ namespace DeadGodLocations
         /// <summary>
         /// Uniform value in [0, 1).
         /// </summary>
-        static float R1(ref Rnd r) => (float)r.rng.NextDouble();
+        static float R1(ref StartLayout r) => (float)r.rng.NextDouble();
 
         // Круглый уступ с аркой, обращённой к центру шахты
-        static void RingLedge(Vector3 C, float rr, string name, ref Rnd R)
+        static void RingLedge(Vector3 C, float rr, string name, ref StartLayout R)
         {
             var live = new List<Vector3>();
             var livec = new List<Color>();
@@ -274,7 +274,7 @@ namespace DeadGodLocations
             return f + inw * (Mathf.Cos(a) * 3.6f * scale * s) + Vector3.up * (Mathf.Sin(a) * 5.4f * scale * s);
         }
 
-        static Vector3 SegCenter(int q, ref Tr tr, ref Sg sg, ref Dm dm)
+        static Vector3 SegCenter(int q, ref SegPhase tr, ref SegTop sg, ref SegSpan dm)
         {
             // q = 0 is the top at y0 and q = segsN is the bottom at y0 − len. The sideways sway is
             // zero at both ends and 0.9 at the middle.
@@ -285,14 +285,14 @@ namespace DeadGodLocations
                 sg.top.z + Mathf.Cos(y * 0.05f + tr.k * 2f) * sw);
         }
 
-        static float SegRadius(int q, ref Tr tr, ref Dm dm)
+        static float SegRadius(int q, ref SegPhase tr, ref SegSpan dm)
         {
             float t = (float)q / dm.segsN;
             // Radius grows from 2.6 to 3.7 with ±13% ripple. The last segment gets an extra 1.2.
             return Mathf.Lerp(2.6f, 3.7f, t) * (1f + 0.13f * Mathf.Sin(q * 1.9f + tr.k)) + (q == dm.segsN ? 1.2f : 0f);
         }
 
-        static float Roll(ref Ue u) => (float)u.rng.NextDouble();
+        static float Roll(ref RootsBuild u) => (float)u.rng.NextDouble();
 
         /// <summary>
         /// t moves along the ledge span from angle a. k is the fraction of depth inward from the
@@ -316,14 +316,14 @@ namespace DeadGodLocations
             => r.b + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * r.rr[ring] + Vector3.up * r.hh[ring];
 
         struct Wall { public float aS, aE; public Ledge A, B; public float[] floorY; }
-        struct Tr { public int k; }
-        struct Sg { public Vector3 top; }
-        struct Dm { public int segsN; public float y0, len; }
-        struct Ue { public System.Random rng; public Smooth.Tubes tubes;
+        struct SegPhase { public int k; }
+        struct SegTop { public Vector3 top; }
+        struct SegSpan { public int segsN; public float y0, len; }
+        struct RootsBuild { public System.Random rng; public Smooth.Tubes tubes;
             public List<(Vector3 a, Vector3 b, float cr)> hard;
             public List<Vector3> mossV; public List<Color> mossC; }
         struct Rings { public Vector3 b; public float[] rr, hh; }
-        struct Rnd { public System.Random rng; public Vector3 C1, C2; public float r2; public Vector3 S; public Transform parent; }
+        struct StartLayout { public System.Random rng; public Vector3 C1, C2; public float r2; public Vector3 S; public Transform parent; }
         struct Cable { public Vector3 a, b; public float sag; }
     }
 }
