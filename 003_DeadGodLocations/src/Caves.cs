@@ -85,7 +85,7 @@ namespace DeadGodLocations
                 {
                     // A room is a 24 m square with no mouths, at the tunnel's top and thickness.
                     Roof(d, pts, cols, room, along, 24f, 24f, 10f, tn.top, thick, tn.floor, rock, false, false);
-                    Slab(holder, room, along, new Vector3(24f, thick + 0f, 24f), tn.top - thick * 0.5f + 0.1f);
+                    Slab(holder, room, along, new Vector3(24f, thick, 24f), tn.top - thick * 0.5f + 0.1f);
                     count++;
                 }
             }

@@ -406,7 +406,7 @@ public static partial class Shaft
                     {
                         float gph = j * 1.7f + s * 2.3f;
                         var d = new Vector3(Mathf.Cos(gph), 0f, Mathf.Sin(gph));
-                        var o = new Vector3(-d.z, 0f, d.x) * 1f;
+                        var o = new Vector3(-d.z, 0f, d.x);
                         for (int k = Mathf.Min(segs, 1 + (j + s) % 3), i = 0; i < k; i++)
                         {
                             var p0 = Mid(i) + d * (Rad(i) * 1.01f + 0.12f); var p1 = Mid(i + 1) + d * (Rad(i + 1) * 1.01f + 0.12f);

@@ -69,7 +69,7 @@ public static partial class Shaft {
             } while (lat < (Ledges[i].big ? 0.20f : 0.30f));
             // Only the assignment inside the condition has an effect: SteepestLink ends as the
             // largest link slope in degrees.
-            if (SteepestLink < (SteepestLink = Mathf.Max(SteepestLink, Mathf.Atan2(d.y - c.y, new Vector2(d.x - c.x, d.z - c.z).magnitude) * Mathf.Rad2Deg))) {}
+            SteepestLink = Mathf.Max(SteepestLink, Mathf.Atan2(d.y - c.y, new Vector2(d.x - c.x, d.z - c.z).magnitude) * Mathf.Rad2Deg);
             // lat is bumped after every try, so lat-0.03 is the offset the link was built with.
             Info($"[DGL] переход {i+1}-{i+2}: уклон {Mathf.Atan2(d.y-c.y, new Vector2(d.x-c.x, d.z-c.z).magnitude)*Mathf.Rad2Deg:0} градусов, длина {Vector3.Distance(c,d):0} м, отступ {lat-0.03f:0.00}");
             // на 6-м и 14-м переходах вместо лианы брошена доска

@@ -297,7 +297,7 @@ public static partial class Shaft
             foreach (var o in Ledges) if (Mathf.Abs(Mathf.Atan2(Mathf.Sin(a0 - o.a), Mathf.Cos(a0 - o.a))) < 0.95f && Mathf.Abs(o.y - y) < 24f) { if (n == 0 && o == Ledges[0]) continue; near = true; }
             if (near) continue;
             var tris = new List<Vector3>(); var cols = new List<Color>(); var cliff = new List<Vector3>();
-            Vector3 at = P(a0, 92f + 0f, y);
+            Vector3 at = P(a0, 92f, y);
             Vector3 inward = Axis(y) - at; inward.y = 0; inward.Normalize();
             Vector3 rightv = new Vector3(-inward.z, 0, inward.x);
             Shelf(parent, tris, cols, cliff, n, at, scl, inward, rng, null);
@@ -333,7 +333,7 @@ public static partial class Shaft
         float wob = 0.5f * ((float)rng.NextDouble() - 0.5f), wobCos = Mathf.Cos(wob), wobSin = Mathf.Sin(wob);
         Vector3 a = new Vector3(inward.x * wobCos - inward.z * wobSin, 0, inward.x * wobSin + inward.z * wobCos);
         if (owner != null) { owner.shelf = vn; owner.shelfRight = a; }
-        Vector3 scale = new Vector3(r, r * 1f, r);
+        Vector3 scale = new Vector3(r, r, r);
         Vector3 drawnUp = Vector3.up;
         Vector3 scaleRight = a;
         if (tilt != 0f)
