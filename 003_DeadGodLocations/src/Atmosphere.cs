@@ -11,7 +11,7 @@ namespace DeadGodLocations
     public static class Atmosphere
     {
         /// <summary>Описание атмосферы локации: цвет и энергия солнца, его угол, два цвета неба (вершина и горизонт), цвет дымки, доля окружающего света, множитель густоты дымки, цвет подложки, цвета земли и колей, насыщенность, контраст и цвет окружающего света.</summary>
-        public class Look2 { public string sun; public float energy; public float pitch, yaw; public string top, horizon, fog;
+        public class LocationLook { public string sun; public float energy; public float pitch, yaw; public string top, horizon, fog;
             public float ambient;                 // множитель окружающего света
             public float fogMul;                  // множитель густоты дымки
             public string backdrop;
@@ -24,33 +24,33 @@ namespace DeadGodLocations
         private static int SkyWorld;
         private static bool NebulaSky;
 
-        private static readonly Look2[] Looks = {
+        private static readonly LocationLook[] Looks = {
             // старт: ясный холодный день, сизоватая холодная дымка
-            new Look2 { sun="fff3d6", energy=2.0f, pitch=-50, yaw=40,  top="#3378e6", horizon="#bddefa", fog="cfe2f0",
+            new LocationLook { sun="fff3d6", energy=2.0f, pitch=-50, yaw=40,  top="#3378e6", horizon="#bddefa", fog="cfe2f0",
                         ambient=0.75f, fogMul=0.7f, backdrop="7f9cba", dirt="b08e62", rut="8c6e4c",
                         saturation=1.16f, contrast=1.06f },
             // пустыня под облачностью: голубовато-дымчатый воздух, мутное солнце даёт ровный рассеянный свет
-            new Look2 { sun="e4f4f0", energy=0.45f, pitch=-64, yaw=25, top="#0d1b20", horizon="#4f717a", fog="6a8a92",
+            new LocationLook { sun="e4f4f0", energy=0.45f, pitch=-64, yaw=25, top="#0d1b20", horizon="#4f717a", fog="6a8a92",
                         ambient=0.9f, fogMul=2.2f, backdrop="16282c", ambientColor="#80a1a2", dirt="2e4a4e", rut="24393d",
                         saturation=0.76f, contrast=1.05f },
             // Андерруса: сине-фиолетовая высь, оранжевый горизонт, низкое тёплое солнце
-            new Look2 { sun="ffa868", energy=2.1f, pitch=-14, yaw=72, top="#4a5aa8", horizon="#ffa878", fog="eaa47e",
+            new LocationLook { sun="ffa868", energy=2.1f, pitch=-14, yaw=72, top="#4a5aa8", horizon="#ffa878", fog="eaa47e",
                         ambient=0.55f, fogMul=0.7f, backdrop="a8704e", ambientColor="#9499b8", dirt="c99c68", rut="a67c50",
                         saturation=1.04f, contrast=1.1f },
             // пещера мхов: зеленоватый сумрак, густая серо-зелёная дымка
-            new Look2 { sun="c2d09a", energy=0.85f, pitch=-34, yaw=-30, top="#4d5e54", horizon="#85997a", fog="8a9486",
+            new LocationLook { sun="c2d09a", energy=0.85f, pitch=-34, yaw=-30, top="#4d5e54", horizon="#85997a", fog="8a9486",
                         ambient=0.62f, fogMul=2.6f, backdrop="4a5a4c", dirt="605a44", rut="4a4636",
                         saturation=0.95f, contrast=1.1f },
             // мёртвое плато: тёмная синяя высь, бледная сиреневатая дымка, холодный свет
-            new Look2 { sun="ffd8cc", energy=1.5f, pitch=-21, yaw=130, top="#0d1745", horizon="#8f99db", fog="a4b2d8",
+            new LocationLook { sun="ffd8cc", energy=1.5f, pitch=-21, yaw=130, top="#0d1745", horizon="#8f99db", fog="a4b2d8",
                         ambient=0.95f, fogMul=1.3f, backdrop="6f7fa8", ambientColor="#94a8eb", dirt="cdd5dc", rut="a9b4c0",
                         contrast=1.08f, saturation=1.05f },
             // пыльная долина: тёмная бурая высь и рыжая полоса у горизонта, пыльная мгла
-            new Look2 { sun="ffc497", energy=1.7f, pitch=-34, yaw=10, top="#1a0f0c", horizon="#8a3a1c", fog="3e2e28",
+            new LocationLook { sun="ffc497", energy=1.7f, pitch=-34, yaw=10, top="#1a0f0c", horizon="#8a3a1c", fog="3e2e28",
                         ambient=1.0f,  fogMul=1.1f, backdrop="2c2422", ambientColor="#7a6c6a", dirt="4a403a", rut="302824",
                         saturation=1.06f, contrast=1.2f },
             // тёмная фиолетовая высь, жёсткий холодный солнечный свет
-            new Look2 { sun="f2ecff", energy=1.35f, pitch=-30, yaw=200, top="#0f0930", horizon="#9966b3", fog="8a72a8",
+            new LocationLook { sun="f2ecff", energy=1.35f, pitch=-30, yaw=200, top="#0f0930", horizon="#9966b3", fog="8a72a8",
                         ambient=0.6f, fogMul=0.8f, backdrop="5a4a6a", ambientColor="#8080a8", dirt="9a8fa6", rut="7a7086",
                         saturation=1.08f, contrast=1.1f },
         };
@@ -58,7 +58,7 @@ namespace DeadGodLocations
         /// Out-of-range indices never throw; anything below 0 uses the first look and anything past
         /// 6 uses the last.
         /// </summary>
-        public static Look2 For(int location) => Looks[Mathf.Clamp(location, 0, Looks.Length - 1)];
+        public static LocationLook For(int location) => Looks[Mathf.Clamp(location, 0, Looks.Length - 1)];
 
         /// <summary>Сила дымки на небе: отрицательное значение — она считается по густоте дымки локации.</summary>
         public static float SkyFog = -1f;
