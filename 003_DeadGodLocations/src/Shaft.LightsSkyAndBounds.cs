@@ -10,42 +10,42 @@ public static partial class Shaft
 {
 	private static void Fruit(List<Vector3> v, List<Color> c, Vector3 anchor, float drop, float size, System.Random rng)
 	{
-		Vector3 vector = anchor + Vector3.down * drop;
+		Vector3 centre = anchor + Vector3.down * drop;
 		// The stem ends at the lantern's top vertex, size * 0.9 above the centre, so stem and body
 		// meet.
-		Cavern.Tube(v, c, anchor, vector + Vector3.up * size * 0.9f, 0.16f, 0.12f, Hex("4f8a5c"), 4);
-		float num = (float)rng.NextDouble() * 6.28f;
-		float size2 = 0.9f + 0.2f * (float)rng.NextDouble();
+		Cavern.Tube(v, c, anchor, centre + Vector3.up * size * 0.9f, 0.16f, 0.12f, Hex("4f8a5c"), 4);
+		float yaw = (float)rng.NextDouble() * 6.28f;
+		float shade = 0.9f + 0.2f * (float)rng.NextDouble();
 		// The model path needs the game scene, a root and the loaded asset. Otherwise a placed
 		// model is tried, then a hand-built six-wedge lantern.
 		if (!Capture && SmoothRoot != null && Smooth.Has("fruit_s"))
 		{
-			Smooth.Spawn(SmoothRoot, "fruit_s", vector, new Vector3(Mathf.Cos(num), 0f, Mathf.Sin(num)), new Vector3(size, size, size) * 1.25f, LayerIndex.world.intVal);
-			Cavern.Light(SmoothRoot, vector, Lantern, 13f + size * 2f, 1.7f);
-			SoftGlow.Halo(vector + Vector3.down * (size * 0.1f), size * 3.4f, new Color(1f, 0.66f, 0.32f, 0.34f));
+			Smooth.Spawn(SmoothRoot, "fruit_s", centre, new Vector3(Mathf.Cos(yaw), 0f, Mathf.Sin(yaw)), new Vector3(size, size, size) * 1.25f, LayerIndex.world.intVal);
+			Cavern.Light(SmoothRoot, centre, Lantern, 13f + size * 2f, 1.7f);
+			SoftGlow.Halo(centre + Vector3.down * (size * 0.1f), size * 3.4f, new Color(1f, 0.66f, 0.32f, 0.34f));
 		}
-		else if (!Models.Place(v, c, "fruit", vector, size, num, size2))
+		else if (!Models.Place(v, c, "fruit", centre, size, yaw, shade))
 		{
-			Vector3 vector2 = vector + Vector3.up * size * 0.9f;
-			Vector3 vector3 = vector + Vector3.down * size * 1.1f;
+			Vector3 top = centre + Vector3.up * size * 0.9f;
+			Vector3 bottom = centre + Vector3.down * size * 1.1f;
 			for (int i = 0; i < 6; i++)
 			{
-				float num2 = num + (float)i / 6f * 6.2832f;
-				float num3 = num + (float)(i + 1) / 6f * 6.2832f;
-				Vector3 vector4 = new Vector3(Mathf.Cos(num2), 0f, Mathf.Sin(num2));
-				Vector3 vector5 = new Vector3(Mathf.Cos(num3), 0f, Mathf.Sin(num3));
-				Vector3 vector6 = vector + vector4 * size * 0.55f + Vector3.up * size * 0.45f;
-				Vector3 vector7 = vector + vector5 * size * 0.55f + Vector3.up * size * 0.45f;
-				Vector3 vector8 = vector + vector4 * size * 0.72f + Vector3.down * size * 0.25f;
-				Vector3 vector9 = vector + vector5 * size * 0.72f + Vector3.down * size * 0.25f;
+				float a0 = yaw + i / 6f * 6.2832f;
+				float a1 = yaw + (i + 1) / 6f * 6.2832f;
+				Vector3 dir0 = new Vector3(Mathf.Cos(a0), 0f, Mathf.Sin(a0));
+				Vector3 dir1 = new Vector3(Mathf.Cos(a1), 0f, Mathf.Sin(a1));
+				Vector3 upper0 = centre + dir0 * size * 0.55f + Vector3.up * size * 0.45f;
+				Vector3 upper1 = centre + dir1 * size * 0.55f + Vector3.up * size * 0.45f;
+				Vector3 lower0 = centre + dir0 * size * 0.72f + Vector3.down * size * 0.25f;
+				Vector3 lower1 = centre + dir1 * size * 0.72f + Vector3.down * size * 0.25f;
 				// Alternate wedges are darkened to 0.88 so the six faces read as facets.
-				float num4 = ((i % 2 == 0) ? 1f : 0.88f);
+				float tone = ((i % 2 == 0) ? 1f : 0.88f);
 				Color color = Hex("4f8a5c") * 0.9f;
 				color.a = 1f;
-				Tri(vector, v, c, vector2, vector6, vector7, color);
-				Tri(vector, v, c, vector6, vector8, vector9, Palette.Glowing(Lantern * num4));
-				Tri(vector, v, c, vector6, vector9, vector7, Palette.Glowing(Lantern * num4));
-				Tri(vector, v, c, vector8, vector3, vector9, Palette.Glowing(new Color(1f, 0.55f, 0.22f) * num4));
+				Tri(centre, v, c, top, upper0, upper1, color);
+				Tri(centre, v, c, upper0, lower0, lower1, Palette.Glowing(Lantern * tone));
+				Tri(centre, v, c, upper0, lower1, upper1, Palette.Glowing(Lantern * tone));
+				Tri(centre, v, c, lower0, bottom, lower1, Palette.Glowing(new Color(1f, 0.55f, 0.22f) * tone));
 			}
 		}
 	}
@@ -53,27 +53,27 @@ public static partial class Shaft
 	private static int Fruits(Transform parent, System.Random rng)
 	{
 		float Rnd() => (float)rng.NextDouble();
-		List<Vector3> list = new List<Vector3>();
-		List<Color> list2 = new List<Color>();
-		int num = 0;
+		List<Vector3> v = new List<Vector3>();
+		List<Color> c = new List<Color>();
+		int count = 0;
 		for (int i = 0; i < giantTops.Count; i++)
 		{
-			Vector3 vector = giantTops[i];
-			float num2 = giantRad[i];
+			Vector3 top = giantTops[i];
+			float rad = giantRad[i];
 			for (int j = 0; j < 3; j++)
 			{
 				// Fruits on one top are about 2.09 rad (120°) apart, and each top is turned 1.3
 				// rad from the one before.
-				float num3 = (float)i * 1.3f + (float)j * 2.09f + Rnd() * 0.5f;
-				Vector3 anchor = vector + new Vector3(Mathf.Cos(num3), 0f, Mathf.Sin(num3)) * (num2 * 0.72f) + Vector3.down * (Lip(num2) + 0.05f * num2);
-				float size = 6f + 7f * Rnd();
-				float size2 = 1.9f + 0.9f * Rnd();
-				Fruit(list, list2, anchor, size, size2, rng);
-				num++;
+				float angle = i * 1.3f + j * 2.09f + Rnd() * 0.5f;
+				Vector3 anchor = top + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * (rad * 0.72f) + Vector3.down * (Lip(rad) + 0.05f * rad);
+				float drop = 6f + 7f * Rnd();
+				float size = 1.9f + 0.9f * Rnd();
+				Fruit(v, c, anchor, drop, size, rng);
+				count++;
 				// One light per top, 1 unit below the centre of its first fruit.
 				if (j == 0)
 				{
-					Cavern.Light(parent, anchor + Vector3.down * (size + 1f), Lantern, 20f, 1.3f);
+					Cavern.Light(parent, anchor + Vector3.down * (drop + 1f), Lantern, 20f, 1.3f);
 				}
 			}
 		}
@@ -86,138 +86,138 @@ public static partial class Shaft
 			{
 				continue;
 			}
-			int num4 = ((k % 2 == 0) ? 2 : 1);
-			for (int l = 0; l < num4; l++)
+			int perLedge = ((k % 2 == 0) ? 2 : 1);
+			for (int l = 0; l < perLedge; l++)
 			{
 				// The two fruits sit at -0.22 and +0.25 of the ledge span, each jittered by ±0.05.
-				float num5 = ((l == 0) ? (-0.22f) : 0.25f) + (Rnd() - 0.5f) * 0.1f;
-				Vector3 vector2 = P(ledge.a + num5 * ledge.span, 90f - ledge.depth * 0.62f, ledge.y - Lip(ledge.depth) - 0.06f * ledge.depth);
-				Fruit(list, list2, vector2, 5f + 7f * Rnd(), 1.5f + 0.8f * Rnd(), rng);
-				num++;
+				float t = ((l == 0) ? (-0.22f) : 0.25f) + (Rnd() - 0.5f) * 0.1f;
+				Vector3 anchor = P(ledge.a + t * ledge.span, 90f - ledge.depth * 0.62f, ledge.y - Lip(ledge.depth) - 0.06f * ledge.depth);
+				Fruit(v, c, anchor, 5f + 7f * Rnd(), 1.5f + 0.8f * Rnd(), rng);
+				count++;
 			}
 		}
 		// Eight wall fruits about π/4 apart at heights 402–432; only m = 0 and m = 4 get a light.
 		for (int m = 0; m < 8; m++)
 		{
-			Vector3 anchor2 = WallPoint((float)m * 0.785f + Rnd() * 0.4f, 402f + 30f * Rnd(), 4f);
+			Vector3 anchor = WallPoint(m * 0.785f + Rnd() * 0.4f, 402f + 30f * Rnd(), 4f);
 			float drop = 14f + 16f * Rnd();
-			Fruit(list, list2, anchor2, drop, 2.2f + 1.2f * Rnd(), rng);
-			num++;
+			Fruit(v, c, anchor, drop, 2.2f + 1.2f * Rnd(), rng);
+			count++;
 			if (m % 4 == 0)
 			{
-				Cavern.Light(parent, anchor2 + Vector3.down * (drop + 1f), Lantern, 24f, 1.3f);
+				Cavern.Light(parent, anchor + Vector3.down * (drop + 1f), Lantern, 24f, 1.3f);
 			}
 		}
-		Emit(parent, "Fruit Lanterns", list, list2);
-		return num;
+		Emit(parent, "Fruit Lanterns", v, c);
+		return count;
 	}
 
 	private static int Alcoves(Transform parent, System.Random rng)
 	{
 		float Rnd() => (float)rng.NextDouble();
-		List<Vector3> list = new List<Vector3>();
-		List<Color> list2 = new List<Color>();
-		int num = 0;
+		List<Vector3> v = new List<Vector3>();
+		List<Color> c = new List<Color>();
+		int count = 0;
 		// Stops after 9 alcoves or 200 tries; if most candidates collide, fewer than 9 are built.
-		for (int i = 0; i < 200 && num < 9; i++)
+		for (int i = 0; i < 200 && count < 9; i++)
 		{
-			float num2 = 30f + Rnd() * 270f;
-			float num3 = Rnd() * MathF.PI * 2f;
+			float y = 30f + Rnd() * 270f;
+			float angle = Rnd() * MathF.PI * 2f;
 			// The first four tries are fixed spots beside Ledges[0] and near Spawn height; they
 			// skip the overlap test, are scaled up, tinted to glow and get a brighter light.
 			if (i == 0)
 			{
-				num3 = Ledges[0].a - 0.47f;
-				num2 = 5f;
+				angle = Ledges[0].a - 0.47f;
+				y = 5f;
 			}
 			else if (i == 1)
 			{
-				num3 = Ledges[0].a + 0.52f;
-				num2 = 11f;
+				angle = Ledges[0].a + 0.52f;
+				y = 11f;
 			}
 			else if (i == 2)
 			{
-				num3 = Ledges[0].a + MathF.PI - 0.62f;
-				num2 = Spawn.y + 14f;
+				angle = Ledges[0].a + MathF.PI - 0.62f;
+				y = Spawn.y + 14f;
 			}
 			else if (i == 3)
 			{
-				num3 = Ledges[0].a + MathF.PI + 0.58f;
-				num2 = Spawn.y + 9f;
+				angle = Ledges[0].a + MathF.PI + 0.58f;
+				y = Spawn.y + 9f;
 			}
-			bool flag = false;
+			bool blocked = false;
 			if (i > 3)
 			{
 				foreach (Ledge ledge in Ledges)
 				{
 					// Atan2 of sin and cos wraps the angle difference into [-π, π]; its absolute
 					// value is the shortest angular distance to the ledge.
-					float num4 = Mathf.Abs(Mathf.Atan2(Mathf.Sin(ledge.a - num3), Mathf.Cos(ledge.a - num3)));
+					float dist = Mathf.Abs(Mathf.Atan2(Mathf.Sin(ledge.a - angle), Mathf.Cos(ledge.a - angle)));
 					// A random alcove is rejected when it is within 20 height units of a point 6
 					// above the ledge and inside half the ledge's angular span plus 0.5 rad.
-					if (Mathf.Abs(ledge.y + 6f - num2) < 20f && num4 < ledge.span * 0.5f + 0.5f)
+					if (Mathf.Abs(ledge.y + 6f - y) < 20f && dist < ledge.span * 0.5f + 0.5f)
 					{
-						flag = true;
+						blocked = true;
 						break;
 					}
 				}
 			}
-			if (flag)
+			if (blocked)
 			{
 				continue;
 			}
-			Vector3 back = WallPoint(num3, num2, 0.2f);
+			Vector3 back = WallPoint(angle, y, 0.2f);
 			// Flattened to the horizontal, so inw points from the wall toward the axis and side is
 			// inw turned 90° in the XZ plane.
-			Vector3 inw = Axis(num2) - back;
+			Vector3 inw = Axis(y) - back;
 			inw.y = 0f;
 			inw.Normalize();
 			Vector3 side = new Vector3(0f - inw.z, 0f, inw.x);
 			Vector3 At(float @as, float at, float by) => back + side * @as + Vector3.up * at + inw * by;
 			Color color = Color.Lerp(RockDark, new Color(0.42f, 0.28f, 0.16f), 0.45f);
-			float num5 = 3.2f + 1.6f * Rnd();
-			float num6 = 4.5f + 2f * Rnd();
+			float width = 3.2f + 1.6f * Rnd();
+			float height = 4.5f + 2f * Rnd();
 			if (i < 2)
 			{
-				num5 *= 1.5f;
-				num6 *= 1.45f;
+				width *= 1.5f;
+				height *= 1.45f;
 			}
 			else if (i < 4)
 			{
-				num5 *= 2.1f;
-				num6 *= 2f;
+				width *= 2.1f;
+				height *= 2f;
 			}
 			if (i < 4)
 			{
 				color = Palette.Glowing(new Color(0.5f, 0.27f, 0.11f) * 0.7f);
 			}
-			Vector3 vector = back + inw * 20f + Vector3.up * num6 * 0.5f;
+			Vector3 toward = back + inw * 20f + Vector3.up * height * 0.5f;
 			for (int j = 0; j < 7; j++)
 			{
 				// Seven steps over 0..π trace a half-ellipse arch from -width to +width. The
 				// inner, middle and outer bands sit at depths 0.9, about 1.9–2.5 and -0.5.
-				float num7 = MathF.PI * (float)j / 7f;
-				float num8 = MathF.PI * (float)(j + 1) / 7f;
-				Vector3 vector2 = At(0f - Mathf.Cos(num7) * num5, Mathf.Sin(num7) * num6, 0.9f);
-				Vector3 vector3 = At(0f - Mathf.Cos(num8) * num5, Mathf.Sin(num8) * num6, 0.9f);
-				Vector3 vector4 = At(0f - Mathf.Cos(num7) * num5 * 1.45f, Mathf.Sin(num7) * num6 * 1.4f, 1.9f + 0.6f * Rnd());
-				Vector3 vector5 = At(0f - Mathf.Cos(num8) * num5 * 1.45f, Mathf.Sin(num8) * num6 * 1.4f, 1.9f + 0.6f * Rnd());
-				Vector3 vector6 = At(0f - Mathf.Cos(num7) * num5 * 1.8f, Mathf.Sin(num7) * num6 * 1.7f, -0.5f);
-				Vector3 vector7 = At(0f - Mathf.Cos(num8) * num5 * 1.8f, Mathf.Sin(num8) * num6 * 1.7f, -0.5f);
-				float num9 = 0.85f + 0.25f * Rnd();
-				TriTo(vector, list, list2, At(0f, 0f, 0.9f), vector2, vector3, color * (0.8f + 0.3f * Mathf.Sin(num7)));
-				TriTo(vector, list, list2, vector2, vector4, vector5, Color.Lerp(Rock, LedgeHigh, 0.3f) * num9);
-				TriTo(vector, list, list2, vector2, vector5, vector3, Color.Lerp(Rock, LedgeHigh, 0.3f) * num9 * 0.93f);
-				TriTo(vector, list, list2, vector4, vector6, vector7, Rock * num9);
-				TriTo(vector, list, list2, vector4, vector7, vector5, Rock * num9 * 0.9f);
+				float a0 = MathF.PI * j / 7f;
+				float a1 = MathF.PI * (j + 1) / 7f;
+				Vector3 in0 = At(0f - Mathf.Cos(a0) * width, Mathf.Sin(a0) * height, 0.9f);
+				Vector3 in1 = At(0f - Mathf.Cos(a1) * width, Mathf.Sin(a1) * height, 0.9f);
+				Vector3 mid0 = At(0f - Mathf.Cos(a0) * width * 1.45f, Mathf.Sin(a0) * height * 1.4f, 1.9f + 0.6f * Rnd());
+				Vector3 mid1 = At(0f - Mathf.Cos(a1) * width * 1.45f, Mathf.Sin(a1) * height * 1.4f, 1.9f + 0.6f * Rnd());
+				Vector3 out0 = At(0f - Mathf.Cos(a0) * width * 1.8f, Mathf.Sin(a0) * height * 1.7f, -0.5f);
+				Vector3 out1 = At(0f - Mathf.Cos(a1) * width * 1.8f, Mathf.Sin(a1) * height * 1.7f, -0.5f);
+				float shade = 0.85f + 0.25f * Rnd();
+				TriTo(toward, v, c, At(0f, 0f, 0.9f), in0, in1, color * (0.8f + 0.3f * Mathf.Sin(a0)));
+				TriTo(toward, v, c, in0, mid0, mid1, Color.Lerp(Rock, LedgeHigh, 0.3f) * shade);
+				TriTo(toward, v, c, in0, mid1, in1, Color.Lerp(Rock, LedgeHigh, 0.3f) * shade * 0.93f);
+				TriTo(toward, v, c, mid0, out0, out1, Rock * shade);
+				TriTo(toward, v, c, mid0, out1, mid1, Rock * shade * 0.9f);
 			}
-			TriTo(vector, list, list2, At(0f - num5 * 1.45f, 0f, 2.2f), At(num5 * 1.45f, 0f, 2.2f), At(0f, -2.5f, -0.5f), Under);
-			Fruit(list, list2, At(0f, num6 * 0.92f, 1.3f), 0.9f, 0.55f, rng);
-			Cavern.Light(parent, At(0f, num6 * 0.5f, 2.2f), Lantern, (i < 4) ? 26 : 15, (i < 4) ? 2.4f : 1.6f);
-			num++;
+			TriTo(toward, v, c, At(0f - width * 1.45f, 0f, 2.2f), At(width * 1.45f, 0f, 2.2f), At(0f, -2.5f, -0.5f), Under);
+			Fruit(v, c, At(0f, height * 0.92f, 1.3f), 0.9f, 0.55f, rng);
+			Cavern.Light(parent, At(0f, height * 0.5f, 2.2f), Lantern, (i < 4) ? 26 : 15, (i < 4) ? 2.4f : 1.6f);
+			count++;
 		}
-		Emit(parent, "Wall Alcoves", list, list2);
-		return num;
+		Emit(parent, "Wall Alcoves", v, c);
+		return count;
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
@@ -226,33 +226,33 @@ public static partial class Shaft
 		SoftGlow.Shaft(new Vector3(Arena.x, 460.4f, Arena.z), 17f, 300f, 60f, new Color(0.9f, 0.97f, 1f, 0.3f));
 		if (giantTops.Count > 0)
 		{
-			Vector3 vector = giantTops[0];
-			float num = giantRad[0];
-			SoftGlow.Shaft(vector + Vector3.up * (0.32f * num) + Vector3.up * 108f, 9f, 108f, 0.8f * num, new Color(0.8f, 0.95f, 1f, 0.42f));
+			Vector3 top = giantTops[0];
+			float rad = giantRad[0];
+			SoftGlow.Shaft(top + Vector3.up * (0.32f * rad) + Vector3.up * 108f, 9f, 108f, 0.8f * rad, new Color(0.8f, 0.95f, 1f, 0.42f));
 			// The horizontal direction from Spawn to the first top; seven halos stack on the far
 			// side of that top, from 4 to 43 units down.
-			Vector3 vector2 = vector - Spawn;
-			vector2.y = 0f;
-			vector2.Normalize();
-			for (int num2 = 0; num2 < 7; num2++)
+			Vector3 away = top - Spawn;
+			away.y = 0f;
+			away.Normalize();
+			for (int i = 0; i < 7; i++)
 			{
-				SoftGlow.Halo(vector + vector2 * (num + 9f) + Vector3.down * (4f + 6.5f * (float)num2), 9f + 4f * Mathf.Abs(Mathf.Sin((float)num2 * 1.3f)), new Color(0.81f, 0.9f, 0.93f, 0.07f + 0.03f * (float)(num2 % 2)));
+				SoftGlow.Halo(top + away * (rad + 9f) + Vector3.down * (4f + 6.5f * i), 9f + 4f * Mathf.Abs(Mathf.Sin(i * 1.3f)), new Color(0.81f, 0.9f, 0.93f, 0.07f + 0.03f * (i % 2)));
 			}
 		}
 		// A fixed seed keeps the fog layout identical on every build, whatever the stage rng has
 		// consumed.
 		System.Random random = new System.Random(4411);
-		Vector3 vector3 = Axis(-50f);
-		for (int num3 = 0; num3 < 3; num3++)
+		Vector3 axis = Axis(-50f);
+		for (int layer = 0; layer < 3; layer++)
 		{
-			for (int num4 = 0; num4 < 26; num4++)
+			for (int k = 0; k < 26; k++)
 			{
-				float f = (float)random.NextDouble() * 6.283f;
+				float angle = (float)random.NextDouble() * 6.283f;
 				// Taking the square root of a uniform value spreads halos evenly over the disc
 				// area of radius 94.5, not bunched at the centre.
-				float num5 = 94.49999f * Mathf.Sqrt((float)random.NextDouble());
+				float radius = 94.49999f * Mathf.Sqrt((float)random.NextDouble());
 				// Three layers at y -44, -51 and -58, with alpha 0.085, 0.115 and 0.145.
-				SoftGlow.Halo(new Vector3(vector3.x + Mathf.Cos(f) * num5, -44f - 7f * (float)num3 + 3f * ((float)random.NextDouble() - 0.5f), vector3.z + Mathf.Sin(f) * num5), 26f + 16f * (float)random.NextDouble(), new Color(0.62f, 0.86f, 0.84f, 0.085f + 0.03f * (float)num3));
+				SoftGlow.Halo(new Vector3(axis.x + Mathf.Cos(angle) * radius, -44f - 7f * layer + 3f * ((float)random.NextDouble() - 0.5f), axis.z + Mathf.Sin(angle) * radius), 26f + 16f * (float)random.NextDouble(), new Color(0.62f, 0.86f, 0.84f, 0.085f + 0.03f * layer));
 			}
 		}
 		SoftGlow.Flush(root, LayerIndex.world.intVal);
@@ -260,66 +260,66 @@ public static partial class Shaft
 
 	private static void SkyHole(Transform parent, System.Random rng)
 	{
-		List<Vector3> list = new List<Vector3>();
-		List<Color> list2 = new List<Color>();
-		float num = 460.64f;
-		Vector3 vector = Axis(H) + Vector3.up * (num - H);
-		vector.x = Arena.x;
-		vector.z = Arena.z;
-		Vector3[] array = new Vector3[11];
+		List<Vector3> v = new List<Vector3>();
+		List<Color> c = new List<Color>();
+		float holeY = 460.64f;
+		Vector3 centre = Axis(H) + Vector3.up * (holeY - H);
+		centre.x = Arena.x;
+		centre.z = Arena.z;
+		Vector3[] ring = new Vector3[11];
 		for (int i = 0; i < 11; i++)
 		{
-			float num2 = (float)i / 11f * 6.2832f;
-			array[i] = vector + new Vector3(Mathf.Cos(num2), 0f, Mathf.Sin(num2)) * (19f + 6f * (float)rng.NextDouble());
+			float angle = i / 11f * 6.2832f;
+			ring[i] = centre + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * (19f + 6f * (float)rng.NextDouble());
 		}
-		Vector3 v = vector + Vector3.down * 30f;
+		Vector3 below = centre + Vector3.down * 30f;
 		// A separately seeded generator for shading, so rock tints do not shift when rng use
 		// changes.
 		System.Random sr = new System.Random(9127);
 		float SR() => (float)sr.NextDouble();
-		Color color = Palette.Glowing(new Color(0.42f, 0.66f, 0.92f) * 0.8f);
-		Color color2 = Palette.Glowing(new Color(0.3f, 0.52f, 0.86f) * 0.75f);
-		Color color4 = Palette.Glowing(new Color(0.98f, 0.99f, 1f));
-		Color color5 = Palette.Glowing(new Color(0.7f, 0.78f, 0.9f) * 0.9f);
+		Color sky = Palette.Glowing(new Color(0.42f, 0.66f, 0.92f) * 0.8f);
+		Color skyDeep = Palette.Glowing(new Color(0.3f, 0.52f, 0.86f) * 0.75f);
+		Color white = Palette.Glowing(new Color(0.98f, 0.99f, 1f));
+		Color pale = Palette.Glowing(new Color(0.7f, 0.78f, 0.9f) * 0.9f);
 		if (!Capture && Smooth.Has("sky_disc"))
 		{
 			// A radius of 25.6 covers the widest ring vertex, 19 + 6 = 25.
-			SkyDisc(parent, vector + Vector3.up * 1.6f, 25.6f);
+			SkyDisc(parent, centre + Vector3.up * 1.6f, 25.6f);
 		}
 		else
 		{
-			Vector3 vector2 = vector + Vector3.up * 1.5f;
+			Vector3 discMid = centre + Vector3.up * 1.5f;
 			for (int j = 0; j < 11; j++)
 			{
-				TriTo(v, list, list2, vector2, array[j] + Vector3.up * 1.5f, array[(j + 1) % 11] + Vector3.up * 1.5f, (j % 2 == 0) ? color : color2);
+				TriTo(below, v, c, discMid, ring[j] + Vector3.up * 1.5f, ring[(j + 1) % 11] + Vector3.up * 1.5f, (j % 2 == 0) ? sky : skyDeep);
 			}
-			if (color4.a < 0f || color5.a < 0f || SR() < -1f)
+			if (white.a < 0f || pale.a < 0f || SR() < -1f)
 			{
 				return;
 			}
 		}
-		Color color3 = Color.Lerp(Rock, new Color(0.75f, 0.86f, 0.88f), 0.55f);
+		Color rim = Color.Lerp(Rock, new Color(0.75f, 0.86f, 0.88f), 0.55f);
 		for (int k = 0; k < 11; k++)
 		{
-			Vector3 vector3 = array[k];
+			Vector3 p0 = ring[k];
 			// The index wraps with % 11 so the last segment closes the ring.
-			Vector3 vector4 = array[(k + 1) % 11];
-			TriTo(v, list, list2, vector3 + Vector3.up * 1.5f, vector4 + Vector3.up * 1.5f, vector3, color3 * (0.9f + 0.2f * SR()));
-			TriTo(v, list, list2, vector4 + Vector3.up * 1.5f, vector4, vector3, color3 * (0.8f + 0.2f * SR()));
+			Vector3 p1 = ring[(k + 1) % 11];
+			TriTo(below, v, c, p0 + Vector3.up * 1.5f, p1 + Vector3.up * 1.5f, p0, rim * (0.9f + 0.2f * SR()));
+			TriTo(below, v, c, p1 + Vector3.up * 1.5f, p1, p0, rim * (0.8f + 0.2f * SR()));
 			// The lip point hangs 4–11 units below the segment midpoint and 3 units outward.
-			Vector3 vector6 = Vector3.Lerp(vector3, vector4, 0.5f) + (Vector3.Lerp(vector3, vector4, 0.5f) - vector).normalized * 3f + Vector3.down * (4f + 7f * (float)rng.NextDouble());
-			Vector3 vector7 = vector3 + (vector3 - vector).normalized * 7f + Vector3.up * 1.5f;
-			Vector3 vector8 = vector4 + (vector4 - vector).normalized * 7f + Vector3.up * 1.5f;
-			Vector3 anchor = (vector3 + vector4 + vector7 + vector8) * 0.25f + Vector3.up * 2f;
-			Tri(anchor, list, list2, vector3, vector4, vector6, Color.Lerp(RockDark, color3, 0.35f));
-			Tri(anchor, list, list2, vector3, vector6, vector7, RockDark * 0.95f);
-			Tri(anchor, list, list2, vector4, vector8, vector6, RockDark * 0.9f);
-			Tri(anchor, list, list2, vector7, vector6, vector8, Rock * 0.8f);
+			Vector3 lip = Vector3.Lerp(p0, p1, 0.5f) + (Vector3.Lerp(p0, p1, 0.5f) - centre).normalized * 3f + Vector3.down * (4f + 7f * (float)rng.NextDouble());
+			Vector3 out0 = p0 + (p0 - centre).normalized * 7f + Vector3.up * 1.5f;
+			Vector3 out1 = p1 + (p1 - centre).normalized * 7f + Vector3.up * 1.5f;
+			Vector3 anchor = (p0 + p1 + out0 + out1) * 0.25f + Vector3.up * 2f;
+			Tri(anchor, v, c, p0, p1, lip, Color.Lerp(RockDark, rim, 0.35f));
+			Tri(anchor, v, c, p0, lip, out0, RockDark * 0.95f);
+			Tri(anchor, v, c, p1, out1, lip, RockDark * 0.9f);
+			Tri(anchor, v, c, out0, lip, out1, Rock * 0.8f);
 		}
-		Emit(parent, "Sky Hole", list, list2);
+		Emit(parent, "Sky Hole", v, c);
 		if (!Capture)
 		{
-			SkyHoleVines(parent, vector, array);
+			SkyHoleVines(parent, centre, ring);
 		}
 	}
 
@@ -328,38 +328,38 @@ public static partial class Shaft
 	{
 		System.Random r = new System.Random(7717);
 		float RN() => (float)r.NextDouble();
-		for (int num = 0; num < 40; num++)
+		for (int k = 0; k < 40; k++)
 		{
-			float num2 = RN() * 6.283f;
+			float angle = RN() * 6.283f;
 			float y = -5f + RN() * 360f;
-			Vector3 vector = WallPoint(num2, y, 0.4f);
-			Vector3 vector2 = Axis(y) - vector;
-			vector2.y = 0f;
-			vector2.Normalize();
+			Vector3 pos = WallPoint(angle, y, 0.4f);
+			Vector3 inw = Axis(y) - pos;
+			inw.y = 0f;
+			inw.Normalize();
 			if (Smooth.Has("moss_s"))
 			{
-				Smooth.Spawn(parent, "moss_s", vector, new Vector3(0f - vector2.z, 0f, vector2.x), new Vector3(1.8f, 1f, 1.8f) * (0.8f + 0.7f * RN()), LayerIndex.world.intVal, false, (vector2 + Vector3.up * 0.6f).normalized);
+				Smooth.Spawn(parent, "moss_s", pos, new Vector3(0f - inw.z, 0f, inw.x), new Vector3(1.8f, 1f, 1.8f) * (0.8f + 0.7f * RN()), LayerIndex.world.intVal, false, (inw + Vector3.up * 0.6f).normalized);
 			}
 		}
 		for (int i = 0; i < 22; i++)
 		{
-			float num3 = RN() * 6.283f;
-			float num4 = 5f + RN() * 345f;
+			float angle = RN() * 6.283f;
+			float baseY = 5f + RN() * 345f;
 			// Two or three shelves are stacked in each cluster. ShelfNames must hold at least
 			// three names.
-			int num5 = 2 + r.Next(2);
-			for (int j = 0; j < num5; j++)
+			int stack = 2 + r.Next(2);
+			for (int j = 0; j < stack; j++)
 			{
-				float y2 = num4 + (float)j * (1.1f + 0.5f * RN());
-				Vector3 vector3 = WallPoint(num3 + (RN() - 0.5f) * 0.03f, y2, 0.2f);
-				Vector3 vector4 = Axis(y2) - vector3;
-				vector4.y = 0f;
-				vector4.Normalize();
-				float num6 = 1.3f + 1.3f * RN();
+				float y = baseY + j * (1.1f + 0.5f * RN());
+				Vector3 pos = WallPoint(angle + (RN() - 0.5f) * 0.03f, y, 0.2f);
+				Vector3 inw = Axis(y) - pos;
+				inw.y = 0f;
+				inw.Normalize();
+				float scale = 1.3f + 1.3f * RN();
 				string name = ShelfNames[(i + j) % 3];
 				if (Smooth.Has(name))
 				{
-					Smooth.Spawn(parent, name, vector3, vector4, new Vector3(num6, num6, num6), LayerIndex.world.intVal);
+					Smooth.Spawn(parent, name, pos, inw, new Vector3(scale, scale, scale), LayerIndex.world.intVal);
 				}
 			}
 		}
@@ -373,10 +373,8 @@ public static partial class Shaft
 		{
 			return;
 		}
-		MeshRenderer[] componentsInChildren = gameObject.GetComponentsInChildren<MeshRenderer>(includeInactive: true);
-		foreach (MeshRenderer meshRenderer in componentsInChildren)
+		foreach (MeshRenderer renderer in gameObject.GetComponentsInChildren<MeshRenderer>(includeInactive: true))
 		{
-			Renderer renderer = meshRenderer;
 			// Reading renderer.material gives each renderer its own material instance, so the
 			// emission change stays on this disc.
 			renderer.material.SetFloat("_EmPower", 0.7f);
@@ -396,31 +394,31 @@ public static partial class Shaft
 		for (int i = 0; i < 14; i++)
 		{
 			// Each vine starts at a random point along a random ring edge.
-			int num = random.Next(ring.Length);
-			Vector3 vector = Vector3.Lerp(ring[num], ring[(num + 1) % ring.Length], (float)random.NextDouble());
-			Vector3 vector2 = mid - vector;
-			vector2.y = 0f;
-			vector2.Normalize();
-			Vector3 vector3 = new Vector3(0f - vector2.z, 0f, vector2.x);
-			float num2 = 6f + 12f * (float)random.NextDouble();
-			float num3 = 0.22f + 0.3f * (float)random.NextDouble();
-			float num4 = (float)random.NextDouble() * 6.28f;
-			List<Vector3> list = new List<Vector3>();
-			List<float> list2 = new List<float>();
+			int edge = random.Next(ring.Length);
+			Vector3 start = Vector3.Lerp(ring[edge], ring[(edge + 1) % ring.Length], (float)random.NextDouble());
+			Vector3 inw = mid - start;
+			inw.y = 0f;
+			inw.Normalize();
+			Vector3 side = new Vector3(0f - inw.z, 0f, inw.x);
+			float len = 6f + 12f * (float)random.NextDouble();
+			float radius = 0.22f + 0.3f * (float)random.NextDouble();
+			float phase = (float)random.NextDouble() * 6.28f;
+			List<Vector3> path = new List<Vector3>();
+			List<float> radii = new List<float>();
 			for (int j = 0; j <= 10; j++)
 			{
-				float num5 = (float)j / 10f;
+				float t = j / 10f;
 				// Per vine, the drop at t is len * t² * (0.4 + 0.6t) + 0.5t, so the tip ends len +
 				// 0.5 below (6.5–18.5) and the fall steepens toward the end.
-				list.Add(vector + Vector3.up * (1.2f * (1f - num5)) + vector2 * (1.6f * Mathf.Sin(num5 * 1.4f)) + vector3 * (0.9f * num5 * Mathf.Sin(num5 * 5f + num4)) + Vector3.down * (num2 * num5 * num5 * (0.4f + 0.6f * num5) + 0.5f * num5));
+				path.Add(start + Vector3.up * (1.2f * (1f - t)) + inw * (1.6f * Mathf.Sin(t * 1.4f)) + side * (0.9f * t * Mathf.Sin(t * 5f + phase)) + Vector3.down * (len * t * t * (0.4f + 0.6f * t) + 0.5f * t));
 				// The radius tapers to a quarter of its start at the tip.
-				list2.Add(num3 * (1f - 0.75f * num5));
+				radii.Add(radius * (1f - 0.75f * t));
 			}
-			tubes.Add(list, list2, 6, 2.2f);
+			tubes.Add(path, radii, 6, 2.2f);
 			if (i % 3 == 0)
 			{
 				// Moss goes on every third vine (5 of 14), and the negative Y scale flips it.
-				Smooth.Spawn(parent, "moss_s", list[3], vector3, new Vector3(1.6f, -1.1f, 1.6f), LayerIndex.world.intVal);
+				Smooth.Spawn(parent, "moss_s", path[3], side, new Vector3(1.6f, -1.1f, 1.6f), LayerIndex.world.intVal);
 			}
 		}
 		tubes.Build(parent, "SkyVines", "rope", LayerIndex.world.intVal);
@@ -428,41 +426,41 @@ public static partial class Shaft
 
 	private static void Fireflies(Transform parent, Vector3 at, System.Random rng)
 	{
-		List<Vector3> list = new List<Vector3>();
-		List<Color> list2 = new List<Color>();
+		List<Vector3> v = new List<Vector3>();
+		List<Color> c = new List<Color>();
 		for (int i = 0; i < 12; i++)
 		{
-			float num = (float)rng.NextDouble() * 6.2832f;
-			float num2 = 1.5f + 3.5f * (float)rng.NextDouble();
-			float num3 = 0.09f + 0.06f * (float)rng.NextDouble();
-			Vector3 vector = new Vector3(Mathf.Cos(num) * num2, 1.5f + 4.5f * (float)rng.NextDouble(), Mathf.Sin(num) * num2);
+			float angle = (float)rng.NextDouble() * 6.2832f;
+			float dist = 1.5f + 3.5f * (float)rng.NextDouble();
+			float size = 0.09f + 0.06f * (float)rng.NextDouble();
+			Vector3 pos = new Vector3(Mathf.Cos(angle) * dist, 1.5f + 4.5f * (float)rng.NextDouble(), Mathf.Sin(angle) * dist);
 			// Every third firefly (4 of 12) is warm; the rest are green.
 			Color color = Palette.Glowing((i % 3 == 0) ? new Color(1f, 0.9f, 0.55f) : new Color(0.75f, 1f, 0.8f));
-			Vector3 vector2 = vector + Vector3.up * num3 * 1.6f;
-			Vector3 vector3 = vector + Vector3.down * num3 * 1.6f;
+			Vector3 top = pos + Vector3.up * size * 1.6f;
+			Vector3 bottom = pos + Vector3.down * size * 1.6f;
 			for (int j = 0; j < 3; j++)
 			{
-				float num4 = (float)j * 2.094f;
-				float num5 = (float)(j + 1) * 2.094f;
-				Vector3 vector4 = vector + new Vector3(Mathf.Cos(num4), 0f, Mathf.Sin(num4)) * num3;
-				Vector3 vector5 = vector + new Vector3(Mathf.Cos(num5), 0f, Mathf.Sin(num5)) * num3;
-				Tri(list, list2, vector2, vector4, vector5, color);
-				Tri(list, list2, vector3, vector5, vector4, color);
+				float a0 = j * 2.094f;
+				float a1 = (j + 1) * 2.094f;
+				Vector3 p0 = pos + new Vector3(Mathf.Cos(a0), 0f, Mathf.Sin(a0)) * size;
+				Vector3 p1 = pos + new Vector3(Mathf.Cos(a1), 0f, Mathf.Sin(a1)) * size;
+				Tri(v, c, top, p0, p1, color);
+				Tri(v, c, bottom, p1, p0, color);
 			}
 		}
 		// The vertices are built around the origin. Capture shifts them to the spot; the game path
 		// instead places the parent object there, so the spin turns about that spot.
 		if (Capture)
 		{
-			for (int k = 0; k < list.Count; k++)
+			for (int k = 0; k < v.Count; k++)
 			{
-				list[k] += at;
+				v[k] += at;
 			}
-			Palette.Sink("Fireflies", list, list2);
+			Palette.Sink("Fireflies", v, c);
 		}
 		else
 		{
-			FirefliesGame(parent, at, list, list2);
+			FirefliesGame(parent, at, v, c);
 		}
 	}
 
@@ -484,9 +482,9 @@ public static partial class Shaft
 			Cavern.Light(parent, ledge.c + Vector3.up * 7f, GlowTeal, ledge.big ? 44 : 34, 1.3f);
 		}
 		// Eight axis lights, at heights 20, 65 … 335.
-		for (float num = 20f; num < 340f; num += 45f)
+		for (float y = 20f; y < 340f; y += 45f)
 		{
-			Cavern.Light(parent, Axis(num), new Color(0.72f, 0.88f, 0.88f), 120f, 0.8f);
+			Cavern.Light(parent, Axis(y), new Color(0.72f, 0.88f, 0.88f), 120f, 0.8f);
 		}
 		Cavern.Light(parent, Arena + Vector3.up * 45f, new Color(0.9f, 0.97f, 1f), 190f, 1.3f);
 		Cavern.Light(parent, Arena + Vector3.up * 8f, GlowTeal, 60f, 1f);
@@ -494,90 +492,90 @@ public static partial class Shaft
 
 	public static void Bounds(Transform parent)
 	{
-		float num = -48f;
-		float num2 = 760f;
-		GameObject gameObject = new GameObject("OOB Zone")
+		float bottom = -48f;
+		float top = 760f;
+		GameObject zone = new GameObject("OOB Zone")
 		{
 			layer = LayerIndex.collideWithCharacterHullOnly.intVal
 		};
-		gameObject.transform.SetParent(parent, worldPositionStays: false);
-		gameObject.transform.position = new Vector3(280f, (num - 15f + num2) / 2f, 280f);
-		BoxCollider obj = gameObject.AddComponent<BoxCollider>();
-		((Collider)obj).isTrigger = true;
+		zone.transform.SetParent(parent, worldPositionStays: false);
+		zone.transform.position = new Vector3(280f, (bottom - 15f + top) / 2f, 280f);
+		BoxCollider zoneBox = zone.AddComponent<BoxCollider>();
+		zoneBox.isTrigger = true;
 		// The main zone spans y from -63 to 760 (height 823, centre 348.5) and fires on exit, so
 		// anything leaving this box counts as out of bounds.
-		obj.size = new Vector3(680f, num2 - (num - 15f), 680f);
-		MapZone obj2 = gameObject.AddComponent<MapZone>();
-		obj2.zoneType = MapZone.ZoneType.OutOfBounds;
-		obj2.triggerType = MapZone.TriggerType.TriggerExit;
-		GameObject gameObject2 = new GameObject("OOB Fall")
+		zoneBox.size = new Vector3(680f, top - (bottom - 15f), 680f);
+		MapZone zoneMap = zone.AddComponent<MapZone>();
+		zoneMap.zoneType = MapZone.ZoneType.OutOfBounds;
+		zoneMap.triggerType = MapZone.TriggerType.TriggerExit;
+		GameObject fall = new GameObject("OOB Fall")
 		{
 			layer = LayerIndex.collideWithCharacterHullOnly.intVal
 		};
-		gameObject2.transform.SetParent(parent, worldPositionStays: false);
-		float num3 = -50f;
-		float num4 = num - 60f;
-		gameObject2.transform.position = new Vector3(280f, (num3 + num4) / 2f, 280f);
-		BoxCollider obj3 = gameObject2.AddComponent<BoxCollider>();
-		((Collider)obj3).isTrigger = true;
+		fall.transform.SetParent(parent, worldPositionStays: false);
+		float fallTop = -50f;
+		float fallBottom = bottom - 60f;
+		fall.transform.position = new Vector3(280f, (fallTop + fallBottom) / 2f, 280f);
+		BoxCollider fallBox = fall.AddComponent<BoxCollider>();
+		fallBox.isTrigger = true;
 		// The fall zone spans y from -108 to -50 and fires on enter; its top lies 13 units above
 		// the main zone's floor, so a falling body enters it before it exits the main box.
-		obj3.size = new Vector3(760f, num3 - num4, 760f);
-		MapZone obj4 = gameObject2.AddComponent<MapZone>();
-		obj4.zoneType = MapZone.ZoneType.OutOfBounds;
-		obj4.triggerType = MapZone.TriggerType.TriggerEnter;
+		fallBox.size = new Vector3(760f, fallTop - fallBottom, 760f);
+		MapZone fallMap = fall.AddComponent<MapZone>();
+		fallMap.zoneType = MapZone.ZoneType.OutOfBounds;
+		fallMap.triggerType = MapZone.TriggerType.TriggerEnter;
 	}
 
 	public static void SpawnPoints()
 	{
-		GameObject gameObject = new GameObject("Spawn Points");
+		GameObject group = new GameObject("Spawn Points");
 		for (int i = 0; i < 4; i++)
 		{
 			// Four points 90° apart, 3 units from Spawn.
-			float num = (float)i * MathF.PI / 2f;
-			Vector3 vector = Spawn + new Vector3(Mathf.Cos(num), 0f, Mathf.Sin(num)) * 3f;
-			float num2 = StageBuilder.GroundY(vector.x, vector.z, StageBuilder.Current);
+			float angle = i * MathF.PI / 2f;
+			Vector3 pos = Spawn + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * 3f;
+			float groundY = StageBuilder.GroundY(pos.x, pos.z, StageBuilder.Current);
 			// A ground height outside -5..12 falls back to Spawn.y.
-			if (num2 < -5f || num2 > 12f)
+			if (groundY < -5f || groundY > 12f)
 			{
-				num2 = Spawn.y;
+				groundY = Spawn.y;
 			}
-			GameObject gameObject2 = new GameObject("SpawnPoint " + i);
-			gameObject2.transform.SetParent(gameObject.transform, worldPositionStays: false);
-			gameObject2.transform.position = new Vector3(vector.x, num2 + 0.5f, vector.z);
-			gameObject2.transform.rotation = Quaternion.Euler(0f, SpawnYaw, 0f);
-			gameObject2.AddComponent<SpawnPoint>();
+			GameObject point = new GameObject("SpawnPoint " + i);
+			point.transform.SetParent(group.transform, worldPositionStays: false);
+			point.transform.position = new Vector3(pos.x, groundY + 0.5f, pos.z);
+			point.transform.rotation = Quaternion.Euler(0f, SpawnYaw, 0f);
+			point.AddComponent<SpawnPoint>();
 		}
 	}
 
 	public static List<Vector3> AirPoints()
 	{
-		List<Vector3> list = new List<Vector3>();
+		List<Vector3> points = new List<Vector3>();
 		int mask = LayerIndex.world.mask;
-		for (float num = 12f; num < 410f; num += 14f)
+		for (float y = 12f; y < 410f; y += 14f)
 		{
 			// Rings stop 14 short of the wall radius and advance in steps of 22; heights run 12,
 			// 26 … 404.
-			float num2 = WallR(num) - 14f;
-			for (float num3 = 0f; num3 <= num2; num3 += 22f)
+			float maxR = WallR(y) - 14f;
+			for (float radius = 0f; radius <= maxR; radius += 22f)
 			{
 				// The centre ring holds one point; other rings hold about circumference / 22
 				// points, at least 6. At radius 44: 44 * 6.28 / 22 = 12.56, rounded to 13.
-				int num4 = ((num3 < 1f) ? 1 : Mathf.Max(6, Mathf.RoundToInt(num3 * 6.28f / 22f)));
-				for (int i = 0; i < num4; i++)
+				int count = ((radius < 1f) ? 1 : Mathf.Max(6, Mathf.RoundToInt(radius * 6.28f / 22f)));
+				for (int i = 0; i < count; i++)
 				{
 					// Adding height * 0.05 to the angle turns each level's ring a little, so
 					// points do not stack in vertical columns.
-					Vector3 vector = P((float)i * MathF.PI * 2f / (float)num4 + num * 0.05f, num3, num);
+					Vector3 pos = P(i * MathF.PI * 2f / count + y * 0.05f, radius, y);
 					// Ignoring triggers keeps the out-of-bounds boxes from rejecting every air
 					// point; only world geometry within 3 units blocks a point.
-					if (!Physics.CheckSphere(vector, 3f, mask, QueryTriggerInteraction.Ignore))
+					if (!Physics.CheckSphere(pos, 3f, mask, QueryTriggerInteraction.Ignore))
 					{
-						list.Add(vector);
+						points.Add(pos);
 					}
 				}
 			}
 		}
-		return list;
+		return points;
 	}
 }
