@@ -17,8 +17,9 @@ public static partial class Structures
     private const double TAU = 6.283185307179586;
 
     /// <summary>
-    /// Outside the forest every stone or sky bridge is built. In the forest only the two shortest
-    /// stone or sky bridges are; ties in length go to list order.
+    /// Every stone or sky bridge is built, and a wooden one where this holds: outside the forest
+    /// always, in the forest while fewer than two stone or sky bridges are shorter; ties in length
+    /// go to list order.
     /// </summary>
     public static bool KeepsWoodenBridge(LD data, Bridge bridge)
     {

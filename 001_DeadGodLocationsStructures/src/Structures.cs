@@ -137,7 +137,7 @@ public static partial class Structures
 
         foreach (Bridge bridge in data.Bridges)
         {
-            if (!(bridge.Stone || bridge.Sky) || !KeepsWoodenBridge(data, bridge))
+            if (!(bridge.Stone || bridge.Sky) && !KeepsWoodenBridge(data, bridge))
                 continue;
             V2 from = bridge.From;
             V2 to = bridge.To;

@@ -30,10 +30,13 @@ public class StructuresTests
         Assert.Equal(spots, b.GiantCount);
         Assert.Equal(spots, b.Giants.Sum(g => g.Instances.Count) + b.Pieces.Count(p => p.Kind == "giant"));
         Assert.Equal(Print(b), Print(Structures.Structures.Build(Generator.Make(loc, 1), loc, 1)));
+        // Every bridge the generator lays is built, wooden ones and the forest's rope ones too.
+        Assert.All(data.Bridges, br => Assert.Contains(b.Pieces, p => p.Kind == "bridge"
+            && p.Vertices.Any(v => new V2(v.x, v.z).DistanceTo(br.From.Lerp(br.To, 0.5)) < 3)));
     }
 
     [Fact]
-    public void KeepsOnlyTheTwoShortestStoneBridgesInTheForest()
+    public void KeepsAWoodenBridgeInTheForestWhileFewerThanTwoStoneBridgesAreShorter()
     {
         var data = new LocationData { Title = "Лес" };
         foreach (double length in new[] { 30.0, 10.0, 20.0, 20.0 })
