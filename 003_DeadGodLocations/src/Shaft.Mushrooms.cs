@@ -346,12 +346,12 @@ namespace DeadGodLocations
                         }
                         else
                         {
-                            TriTo(padBase + Vector3.up * 8f, v, c, Pt(band, a0), Pt(band + 1, a0), Pt(band + 1, a1), col);
                             // Band 5 has radius 0, so Pt(5, a0) and Pt(5, a1) are the same point.
-                            // Band 4 therefore needs only one triangle per segment, and the second
+                            // Band 4 therefore needs only one triangle per segment, and the first
                             // would have no area.
                             if (band < 4)
-                                TriTo(padBase + Vector3.up * 8f, v, c, Pt(band, a0), Pt(band + 1, a1), Pt(band, a1), col);
+                                TriTo(padBase + Vector3.up * 8f, v, c, Pt(band, a0), Pt(band + 1, a0), Pt(band + 1, a1), col);
+                            TriTo(padBase + Vector3.up * 8f, v, c, Pt(band, a0), Pt(band + 1, a1), Pt(band, a1), col);
                         }
                         // Every pad band, glowing ones included, goes into collision.
                         for (int k = start; k < v.Count; k++) solid.Add(v[k]);

@@ -154,6 +154,10 @@ public class PlayTests : IDisposable
         Put(player, In(pad));
         EngineLoop.Tick(); EngineLoop.Tick();
         Assert.True(player.characterMotor.velocity.y > 5f && player.HasBuff(JunkContent.Buffs.IgnoreFallDamage));
+        // A pusher pad's glowing crown is whole: a ray down half a metre off its middle stops on it.
+        Vector3 pusher = Shaft.PusherSpots[0] + Vector3.right * 0.5f;
+        Assert.True(Physics.Raycast(pusher, Vector3.down, out RaycastHit crown, 5f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore));
+        Assert.InRange(crown.distance, 1f, 1.5f);
         // A launcher throws toward its landing, with no air control to bend the arc.
         ShroomBounce launcher = All<ShroomBounce>().First(p => p.hasAim && !p.straightUp);
         Put(player, In(launcher));
