@@ -498,7 +498,7 @@ namespace DeadGodLocations.Structures
                             free = false;
                     if (!free)
                         break;
-                    kit.Place(a, Math.Atan2(dir.y, -dir.x));
+                    kit.Place(a, Math.Atan2(dir.x, dir.y));
                     Torii(kit);
                     slots.Add(a);
                     toriis++;

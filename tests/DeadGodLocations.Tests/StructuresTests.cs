@@ -33,6 +33,15 @@ public class StructuresTests
         // Every bridge the generator lays is built, wooden ones and the forest's rope ones too.
         Assert.All(data.Bridges, br => Assert.Contains(b.Pieces, p => p.Kind == "bridge"
             && p.Vertices.Any(v => new V2(v.x, v.z).DistanceTo(br.From.Lerp(br.To, 0.5)) < 3)));
+        // A torii's two pillars stand across the road it spans, one on either side.
+        var pillars = b.Cylinders.Where(c => c.Radius == 0.45f && c.Height == 6.5f).Select(c => new V2(c.Origin.x, c.Origin.z)).ToList();
+        for (int k = 0; k < pillars.Count; k += 2)
+        {
+            V2 gate = (pillars[k] + pillars[k + 1]) * 0.5;
+            V2[] road = data.Paths.First(l => l.Any(p => p.DistanceTo(gate) < 0.01));
+            int i = Array.FindIndex(road, p => p.DistanceTo(gate) < 0.01);
+            Assert.InRange((pillars[k + 1] - pillars[k]).Normalized().Dot((road[i + 1] - road[i]).Normalized()), -0.01, 0.01);
+        }
     }
 
     [Fact]
